@@ -1,0 +1,11 @@
+namespace BelroDor.AzureDevOps.PublishTestResults
+{
+    /// <summary>
+    /// The content is kept as a Base64 string, not raw bytes.
+    /// </summary>
+    public class TestRunAttachment
+    {
+        public string FileName { get; set; }
+        public string Base64Content { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+namespace BelroDor.AzureDevOps.Synchronizer.SpecFlow
+{
+    /// <summary>
+    /// Identifies the automated test a test case points to: the assembly file plus the fully
+    /// qualified test method name.
+    /// </summary>
+    public class AutomationSettings
+    {
+        public string AssemblyFileName { get; set; }
+
+        public string TestMethodName { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace BelroDor.Configuration
+{
+    /// <summary>
+    /// LastAttemptOutcome is the first member and so the default value.
+    /// </summary>
+    public enum FlakyTestOutcome
+    {
+        LastAttemptOutcome,
+        Failed,
+    }
+}

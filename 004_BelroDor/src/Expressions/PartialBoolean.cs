@@ -1,0 +1,9 @@
+namespace BelroDor.Expressions;
+
+/// <summary>
+/// True is zero, so an unset value reads as True, not Maybe.
+/// </summary>
+public enum PartialBoolean
+{
+    True, False, Maybe
+}

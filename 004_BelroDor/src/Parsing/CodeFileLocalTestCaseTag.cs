@@ -1,0 +1,31 @@
+using BelroDor.Utils.Code;
+
+namespace BelroDor.Parsing
+{
+    public class CodeFileLocalTestCaseTag : LocalTestCaseTag, ILocalTestCaseStructuredTag
+    {
+        public string? Prefix { get; }
+        public string ArtifactId { get; }
+        public string? ArtifactLabel { get; }
+        public CodeSpan SourceSpan { get; }
+        /// <summary>
+        /// Plain tag: Prefix, ArtifactId and ArtifactLabel are left unset.
+        /// </summary>
+        public CodeFileLocalTestCaseTag(string name, CodeSpan sourceSpan) : base(name)
+        {
+            SourceSpan = sourceSpan;
+        }
+
+        /// <summary>
+        /// Structured tag. ArtifactLink.CreateFromSourceTag reads the id, label and prefix from
+        /// these values.
+        /// </summary>
+        public CodeFileLocalTestCaseTag(string name, CodeSpan sourceSpan, string? prefix, string artifactId, string? artifactLabel) : base(name)
+        {
+            SourceSpan = sourceSpan;
+            Prefix = prefix;
+            ArtifactId = artifactId;
+            ArtifactLabel = artifactLabel;
+        }
+    }
+}

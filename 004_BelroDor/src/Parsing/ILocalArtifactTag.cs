@@ -1,0 +1,6 @@
+namespace BelroDor.Parsing;
+
+public interface ILocalArtifactTag
+{
+    string Name { get; }
+}

@@ -1,0 +1,9 @@
+namespace BelroDor.Configuration.Wizards
+{    
+    /// <summary>
+    /// Adds nothing to ConfigWizardContext.
+    /// </summary>
+    public class ConfigUpgradeContext : ConfigWizardContext
+    {
+    }
+}

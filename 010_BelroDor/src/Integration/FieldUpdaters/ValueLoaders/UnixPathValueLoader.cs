@@ -1,0 +1,10 @@
+namespace BelroDor.Integration.FieldUpdaters.ValueLoaders
+{
+    public class UnixPathValueLoader : IFieldValueLoader
+    {
+        public object LoadValueFromString(string value)
+        {
+            return value.Replace('\\', '/');
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+
+#if NETSTANDARD2_0
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Event | AttributeTargets.Field | AttributeTargets.GenericParameter | 
+        AttributeTargets.Parameter | AttributeTargets.Property | AttributeTargets.ReturnValue, AllowMultiple = false, Inherited = false)]
+    internal sealed class NullableAttribute : Attribute
+    {
+        public readonly byte[] NullableFlags;
+
+        public NullableAttribute(byte flag)
+        {
+            NullableFlags = new[] { flag };
+        }
+        public NullableAttribute(byte[] flags)
+        {
+            NullableFlags = flags;
+        }
+    }
+}
+#endif
