@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using Gherkin.Ast;
+using TechTalk.SpecFlow.Parser;
 using TechTalk.SpecFlow.Tracing;
 
 namespace BelroDor.MTM

@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Gherkin.Ast;
 using TechTalk.SpecFlow.Generator;
+using TechTalk.SpecFlow.Generator.CodeDom;
+using TechTalk.SpecFlow.Parser;
 using TechTalk.SpecFlow.Utils;
 
 namespace BelroDor.MTM.SpecFlowPlugin.Generator

@@ -3,6 +3,8 @@ using System.CodeDom;
 using System.Linq;
 using Gherkin.Ast;
 using TechTalk.SpecFlow.Generator;
+using TechTalk.SpecFlow.Generator.CodeDom;
+using TechTalk.SpecFlow.Parser;
 using TechTalk.SpecFlow.Generator.UnitTestConverter;
 using TechTalk.SpecFlow.Tracing;
 using TechTalk.SpecFlow.Utils;

@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Gherkin.Ast;
 using TechTalk.SpecFlow.Generator;
+using TechTalk.SpecFlow.Generator.CodeDom;
+using TechTalk.SpecFlow.Parser;
 using TechTalk.SpecFlow.Generator.UnitTestConverter;
 using TechTalk.SpecFlow.Tracing;
 using TechTalk.SpecFlow.Utils;
@@ -166,7 +168,7 @@ namespace BelroDor.MTM.SpecFlowPlugin.Generator
             }
         }
 
-        private static string GetTestMethodName(ScenarioDefinition scenario, string variantName, string exampleSetIdentifier)
+        private static string GetTestMethodName(StepsContainer scenario, string variantName, string exampleSetIdentifier)
         {
             string testMethodName = string.Format(TEST_NAME_FORMAT, scenario.Name.ToIdentifier());
             

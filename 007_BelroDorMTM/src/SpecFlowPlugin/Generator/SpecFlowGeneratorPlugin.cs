@@ -2,6 +2,7 @@ using System;
 using TechTalk.SpecFlow.Generator.Plugins;
 using System.Collections.Specialized;
 using TechTalk.SpecFlow.Generator.UnitTestConverter;
+using TechTalk.SpecFlow.UnitTestProvider;
 
 namespace BelroDor.MTM.SpecFlowPlugin.Generator
 {
@@ -33,7 +34,7 @@ namespace BelroDor.MTM.SpecFlowPlugin.Generator
             return result;
         }
 
-        public void Initialize(GeneratorPluginEvents generatorPluginEvents, GeneratorPluginParameters generatorPluginParameters)
+        public void Initialize(GeneratorPluginEvents generatorPluginEvents, GeneratorPluginParameters generatorPluginParameters, UnitTestProviderConfiguration unitTestProviderConfiguration)
         {
             var pluginParameters = ParseParameters(generatorPluginParameters.Parameters);
 
@@ -47,17 +48,17 @@ namespace BelroDor.MTM.SpecFlowPlugin.Generator
             // data-driven wrapper is used.
             if (string.Equals(pluginParameters["merged-examples"], "true", StringComparison.InvariantCultureIgnoreCase))
             {
-                InitializeDecorator<ScenarioOultineSequenceMsTestWrapperTestClassDecorator>(generatorPluginEvents);
+                InitializeDecorator<ScenarioOultineSequenceMsTestWrapperTestClassDecorator>(generatorPluginEvents, unitTestProviderConfiguration);
             }
             else
             {
-                InitializeDecorator<DataDrivenMsTestWrapperTestClassDecorator>(generatorPluginEvents);
+                InitializeDecorator<DataDrivenMsTestWrapperTestClassDecorator>(generatorPluginEvents, unitTestProviderConfiguration);
             }
             
         }
 
         private class ConfigMarker { }
-        private void InitializeDecorator<TDecorator>(GeneratorPluginEvents generatorPluginEvents)
+        private void InitializeDecorator<TDecorator>(GeneratorPluginEvents generatorPluginEvents, UnitTestProviderConfiguration unitTestProviderConfiguration)
             where TDecorator : class, ITestClassDecorator, ITestMethodDecorator
         {
             generatorPluginEvents.CustomizeDependencies += (sender, args) =>
@@ -69,16 +70,16 @@ namespace BelroDor.MTM.SpecFlowPlugin.Generator
                 
                 args.ObjectContainer.RegisterTypeAs<ConfigMarker, ConfigMarker>();
 
-                if (args.SpecFlowProjectConfiguration.SpecFlowConfiguration.UnitTestProvider.Equals("SpecRun", StringComparison.InvariantCultureIgnoreCase))
+                if ((unitTestProviderConfiguration.UnitTestProvider ?? "").Equals("SpecRun", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Changes so that multiple SpecFlow generator plugins can be combined.
-                    args.SpecFlowProjectConfiguration.SpecFlowConfiguration.UnitTestProvider = "SpecRun+MsTest";
+                    unitTestProviderConfiguration.UseUnitTestProvider("SpecRun+MsTest");
                     // The "SpecRun" in this name switches on SpecRun mode in the decorator base.
                     args.ObjectContainer.RegisterTypeAs<TDecorator, ITestClassDecorator>("BelroDor.MTM.SpecRun");
                     args.ObjectContainer.RegisterTypeAs<TDecorator, ITestMethodDecorator>("BelroDor.MTM.SpecRun");
 
                 }
-                else if(args.SpecFlowProjectConfiguration.SpecFlowConfiguration.UnitTestProvider.Equals("MsTest", StringComparison.InvariantCultureIgnoreCase))
+                else if((unitTestProviderConfiguration.UnitTestProvider ?? "").Equals("MsTest", StringComparison.InvariantCultureIgnoreCase))
                 {
                     args.ObjectContainer.RegisterTypeAs<TDecorator, ITestClassDecorator>("BelroDor.MTM");
                 }

@@ -1,4 +1,4 @@
-namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration
+namespace BelroDor.MTM.Interfaces
 {
     /// <summary>
     /// Replaces tags outright: existing tags are dropped and the new tags are returned as given.

@@ -1,4 +1,4 @@
-namespace BelroDor.AzureDevOps.Synchronizer.SpecFlow
+namespace BelroDor.MTM.Interfaces
 {
     /// <summary>
     /// Identifies the automated test a test case points to: the assembly file plus the fully
