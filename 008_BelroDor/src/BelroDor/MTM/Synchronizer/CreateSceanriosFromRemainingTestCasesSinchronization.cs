@@ -82,7 +82,7 @@ namespace BelroDor.MTM.Synchronizer
                         remoteTestCaseSource.ParamValues);
                 }
 
-                projectSynchronizer.SynchronizeFeatureFile(addedItem.FeatureFileInput, synchronizeToTfs: true);
+                projectSynchronizer.SynchronizeFeatureFile(addedItem.FeatureFileInput, forceGeneration: true);
             }
 
             // The project file is changed only after the loop. If any case throws, files already

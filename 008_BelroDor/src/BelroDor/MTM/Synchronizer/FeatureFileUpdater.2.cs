@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Gherkin.Ast;
 using TechTalk.SpecFlow.Parser;
+using ScenarioDefinition = Gherkin.Ast.StepsContainer;
 
 namespace BelroDor.MTM.Synchronizer
 {

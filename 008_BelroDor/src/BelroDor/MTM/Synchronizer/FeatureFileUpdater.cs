@@ -6,6 +6,7 @@ using System.Text;
 using Gherkin.Ast;
 using BelroDor.MTM.Interfaces;
 using TechTalk.SpecFlow.Parser;
+using ScenarioDefinition = Gherkin.Ast.StepsContainer;
 
 namespace BelroDor.MTM.Synchronizer
 {

@@ -14,6 +14,7 @@ using TechTalk.SpecFlow.Generator.Configuration;
 using TechTalk.SpecFlow.Generator.Interfaces;
 using TechTalk.SpecFlow.Generator.UnitTestConverter;
 using TechTalk.SpecFlow.Parser;
+using ScenarioDefinition = Gherkin.Ast.StepsContainer;
 
 namespace BelroDor.MTM.Synchronizer
 {
@@ -47,12 +48,12 @@ namespace BelroDor.MTM.Synchronizer
         {
             // Without a license file, a free MTM license that never expires is used.
             this.license = LicenseReader.ReadLicenseFromFile(Settings.LicenseFilePath, false) ??
-                new LicenseInfo {LicenseProduct = LicenseProduct.MTM,LicenseType = LicenseType.Free,ExpirationDate = DateTime.MaxValue};
-            if (this.license.LicenseProduct != LicenseProduct.MTM)
+                new LicenseInfo {LicenseProduct = LicenseProduct.BelroDorForMtm,LicenseType = LicenseType.Free,ExpirationDate = DateTime.MaxValue};
+            if (this.license.LicenseProduct != LicenseProduct.BelroDorForMtm)
                 throw new InvalidLicenseException("The license is not valid for this product!");
-            // License types are compared by their order, so only Professional and higher may run
+            // License types are compared by their order, so only Standard and higher may run
             // two-way sync.
-            if (Settings.BackSync && this.license.LicenseType < LicenseType.Professional)
+            if (Settings.BackSync && this.license.LicenseType < LicenseType.Standard)
             {
                 EventTracker.TrackBackSyncLimit(this.license.LicenseType);
                 throw new BelroDorException("Your license type does not allow two-way synchronization.");
@@ -270,9 +271,9 @@ namespace BelroDor.MTM.Synchronizer
                 EventTracker.TrackLimitHit(this.license.LicenseType, synchronzedScenarioDefinitions);
                 throw new BelroDorException(string.Format("Your license type does not allow synchronizing more than {0} scenarios (scenario outlines count as multiple scenarios based on the number of examples).", LicenseInfo.ENTERPRISE_SCENARIO_LIMIT));
             }
-            // Since these are <= comparisons, Professional and lower license types hit both
+            // Since these are <= comparisons, Standard and lower license types hit both
             // checks, and the Enterprise limit is tested first.
-            if (this.license.LicenseType <= LicenseType.Professional && synchronzedScenarios > LicenseInfo.PROFESSIONAL_SCENARIO_LIMIT)
+            if (this.license.LicenseType <= LicenseType.Standard && synchronzedScenarios > LicenseInfo.PROFESSIONAL_SCENARIO_LIMIT)
             {
                 EventTracker.TrackLimitHit(this.license.LicenseType, synchronzedScenarioDefinitions);
                 throw new BelroDorException(string.Format("Your license type does not allow synchronizing more than {0} scenarios (scenario outlines count as multiple scenarios based on the number of examples).", LicenseInfo.PROFESSIONAL_SCENARIO_LIMIT));
@@ -304,7 +305,7 @@ namespace BelroDor.MTM.Synchronizer
                 // for writing.
                 using (var fs = new FileStream(featureFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (var sr = new StreamReader(fs))
-                    specFlowDocument = gherkinParser.Parse(sr, featureFilePath);
+                    specFlowDocument = gherkinParser.Parse(sr, new SpecFlowDocumentLocation(featureFilePath));
             }
             catch (FileNotFoundException) { throw new BelroDorException(String.Format("Unable to find feature file: {0}", featureFilePath)); }
             catch (IOException ex) { throw new BelroDorException(String.Format("Unable to read feature file: {0}", featureFilePath), ex); }

@@ -6,8 +6,10 @@ using Gherkin.Ast;
 using BelroDor.MTM.Interfaces;
 using BelroDor.MTM.Interfaces.TagExpressions;
 using BelroDor.MTM.Interfaces.TfsIntegration;
+using BelroDor.AzureDevOps.Utils;
 using TechTalk.SpecFlow.Parser;
 using TestCaseStepEscaping = BelroDor.MTM.TfsIntegration.TestCaseStepEscaping;
+using ScenarioDefinition = Gherkin.Ast.StepsContainer;
 
 namespace BelroDor.MTM.Synchronizer
 {
@@ -73,7 +75,7 @@ namespace BelroDor.MTM.Synchronizer
         {
             // Filtered-out scenarios that are already linked stay in the suite. Without
             // DoNotRemoveTestCase, saving the suite could drop them.
-            if (!settings.TagFilter.EvaluateWithDefault(scenaroiDefinitionContext.Tags))
+            if (!settings.TagFilter.EvaluateWithDefault(scenaroiDefinitionContext.Tags, true))
             {
                 settings.OutputWriter.WriteLine("Skipping scenario '{0}' because of tag filter...", scenaroiDefinitionContext.ScenarioDefinition.Name);
 
@@ -127,7 +129,7 @@ namespace BelroDor.MTM.Synchronizer
                     {
                         updater.ReplaceScenarioWithoutExamples(scenaroiDefinitionContext.ScenarioDefinition,
                                     string.Format("@{0}{1}", settings.TestCaseTagPrefix, testCaseSynchronizer.Id) + Environment.NewLine +
-                            remoteTestCaseSource.GetScenarioText(signIdInTitle: false, includeExamples: false));
+                            remoteTestCaseSource.GetScenarioText(includeExamples: false));
                     }
                     if (!remoteTestCaseSource.ParamValues.SequenceEqual(localTestCaseSource.ParamValues, DictionaryEquivalenceComparer<string, string>.Instance))
                     {
@@ -166,7 +168,7 @@ namespace BelroDor.MTM.Synchronizer
                         var testMethod = testMethodLocator.FindTestMethod(settings, scenaroiDefinitionContext);
                         if (testMethod != null)
                         {
-                            testCaseSynchronizer.SetUnitTestImplementation(testMethod.TestMetohdName, testMethod.AssemblyFileName);
+                            testCaseSynchronizer.SetUnitTestImplementation(testMethod.TestMethodName, testMethod.AssemblyFileName);
                         }
                     }
 

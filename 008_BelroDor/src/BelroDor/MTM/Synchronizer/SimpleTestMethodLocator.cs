@@ -3,7 +3,9 @@ using System.CodeDom.Compiler;
 using BoDi;
 using TechTalk.SpecFlow.Configuration;
 using TechTalk.SpecFlow.Generator;
+using TechTalk.SpecFlow.Generator.CodeDom;
 using TechTalk.SpecFlow.Generator.Configuration;
+using TechTalk.SpecFlow.Generator.Generation;
 using TechTalk.SpecFlow.Generator.Interfaces;
 using TechTalk.SpecFlow.Generator.Project;
 using TechTalk.SpecFlow.Generator.UnitTestConverter;
@@ -12,6 +14,7 @@ using TechTalk.SpecFlow.Parser;
 using TechTalk.SpecFlow.Tracing;
 using TechTalk.SpecFlow.Utils;
 using BelroDor.MTM.Interfaces;
+using ScenarioDefinition = Gherkin.Ast.StepsContainer;
 
 namespace BelroDor.MTM.Synchronizer
 {
@@ -33,7 +36,7 @@ namespace BelroDor.MTM.Synchronizer
                 ITestHeaderWriter testHeaderWriter, ITestUpToDateChecker testUpToDateChecker,
                 IFeatureGeneratorRegistry featureGeneratorRegistry, CodeDomHelper codeDomHelper)
                 : base(specFlowConfiguration, projectSettings, testHeaderWriter, testUpToDateChecker,
-                    featureGeneratorRegistry, codeDomHelper)
+                    featureGeneratorRegistry, codeDomHelper, new SpecFlowGherkinParserFactory())
             {
             }
 
@@ -134,7 +137,7 @@ namespace BelroDor.MTM.Synchronizer
             return new AutomationSettings
             {
                 AssemblyFileName = assemblyFileName,
-                TestMetohdName = targetNamespace + "." + testFeatureClassName + "." + testMethodName
+                TestMethodName = targetNamespace + "." + testFeatureClassName + "." + testMethodName
             };
         }
     }

@@ -3,6 +3,7 @@ using System.Linq;
 using ClosedXML.Excel;
 using Gherkin.Ast;
 using TechTalk.SpecFlow.Parser;
+using ScenarioDefinition = Gherkin.Ast.StepsContainer;
 
 namespace BelroDor.MTM.Synchronizer.Excel
 {

@@ -60,7 +60,7 @@ namespace BelroDor.MTM.Synchronizer.Generator
 
             if (generator == null)
             {
-                generator = remoteAppDomainTestGeneratorFactory.CreateGenerator(specFlowProject.ProjectSettings);
+                generator = remoteAppDomainTestGeneratorFactory.CreateGenerator(specFlowProject.ProjectSettings, Enumerable.Empty<TechTalk.SpecFlow.Generator.GeneratorPluginInfo>());
             }
         }
 

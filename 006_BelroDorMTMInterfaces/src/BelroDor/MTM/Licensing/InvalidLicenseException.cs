@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-namespace BelroDor.AzureDevOps.Licensing
+namespace BelroDor.MTM.Licensing
 {
     /// <summary>
     /// Raised when license data cannot be accepted; the serialization constructor keeps it usable

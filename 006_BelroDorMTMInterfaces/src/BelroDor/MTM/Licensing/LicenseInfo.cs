@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 
 
-namespace BelroDor.AzureDevOps.Licensing
+namespace BelroDor.MTM.Licensing
 {
     /// <summary>
     /// License data; the ID is derived from a key and the licensee, so the licensee must be set
@@ -11,6 +11,13 @@ namespace BelroDor.AzureDevOps.Licensing
     /// </summary>
     public class LicenseInfo
     {
+        /// <summary>
+        /// Scenarios (outline examples counted one by one) that one run may synchronize with an
+        /// Enterprise or lower licence, and with a Standard or lower one, such as the free licence.
+        /// </summary>
+        public const int ENTERPRISE_SCENARIO_LIMIT = 300;
+        public const int PROFESSIONAL_SCENARIO_LIMIT = 30;
+
         public Guid Id { get; private set; }
         public byte LicenseVersion { get; internal set; }
         public LicenseProduct LicenseProduct { get; set; }

@@ -2,8 +2,10 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using BelroDor.MTM.Interfaces;
+using TechTalk.SpecFlow.Generator.Interfaces;
 
-namespace BelroDor.AzureDevOps.Synchronizer.Projects
+namespace BelroDor.MTM.Synchronizer
 {
     /// <summary>
     /// A project defined only by a list of feature file paths relative to ProjectFolder.
@@ -18,22 +20,11 @@ namespace BelroDor.AzureDevOps.Synchronizer.Projects
         /// <summary>
         /// Built anew on each enumeration, so callers get fresh input objects every time.
         /// </summary>
-        public IEnumerable<IFeatureFileInput> FeatureFiles => featureFiles
-            .Select(f => new GenericFeatureFileInput(f, GetFeatureFileInputType(f)));
+        public IEnumerable<FeatureFileInput> FeatureFiles => featureFiles
+            .Select(f => new FeatureFileInput(f));
 
-        /// <summary>
-        /// Only a ".feature" extension, in any letter case, counts as Gherkin; everything else is
-        /// "Unknown".
-        /// </summary>
-        private string GetFeatureFileInputType(string featureFilePath)
-        {
-            bool IsExt(string ext) => ext.Equals(Path.GetExtension(featureFilePath),
-                System.StringComparison.OrdinalIgnoreCase);
-
-            if (!IsExt(".feature"))
-                return "Unknown";
-            return "Gherkin";
-        }
+        public bool UsesSpecFlowPlusExcel => false;
+        public bool UsesSpecFlowPlusRunner => false;
 
         public bool IsSpecFlowProject => false;
 
