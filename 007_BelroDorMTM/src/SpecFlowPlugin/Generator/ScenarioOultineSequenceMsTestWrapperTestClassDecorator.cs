@@ -43,7 +43,7 @@ namespace BelroDor.MTM.SpecFlowPlugin.Generator
             var cleanupDelegate = new CodeDelegateCreateExpression(
                 new CodeTypeReference(typeof(Action)),
                 new CodeThisReferenceExpression(),
-                "ScenarioTearDown"
+                "TestTearDown"
                 );
 
             var paramNames = scenarioOutline.Examples.First().TableHeader.Cells.Select(c => c.Value).ToArray();
