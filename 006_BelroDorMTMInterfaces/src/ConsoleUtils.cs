@@ -23,7 +23,9 @@ namespace BelroDor.MTM.Interfaces
 
         public static int ConsoleMain<T>(string[] args, Func<T, int> mainAction) where T : IConsoleOptions
         {
-            return Parser.Default.ParseArguments<T>(args).MapResult(options =>
+            // A new parser each time, so that help and errors go to the current error writer.
+            using var parser = new Parser(settings => settings.HelpWriter = Console.Error);
+            return parser.ParseArguments<T>(args).MapResult(options =>
             {
                 try
                 {

@@ -1,7 +1,6 @@
 using System;
-using BelroDor.AzureDevOps.Synchronizer.Utils;
 
-namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration
+namespace BelroDor.MTM.Interfaces.TfsIntegration
 {
     /// <summary>
     /// Thrown when the test case was changed on the server after it was loaded.
@@ -12,7 +11,7 @@ namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration
         {
         }
 
-        public TestCaseAlreadyUpdatedOnServerException(Exception? inner) : base("Test case already updated on server", inner)
+        public TestCaseAlreadyUpdatedOnServerException(Exception inner) : base("Test case already updated on server", inner)
         {
         }
     }

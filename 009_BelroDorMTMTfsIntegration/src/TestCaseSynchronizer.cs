@@ -7,15 +7,16 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
 using Microsoft.TeamFoundation.TestManagement.WebApi;
+using Microsoft.TeamFoundation.WorkItemTracking.WebApi;
 using Microsoft.TeamFoundation.WorkItemTracking.WebApi.Models;
 using Microsoft.VisualStudio.Services.Common;
 using Microsoft.VisualStudio.Services.WebApi.Patch;
-using BelroDor.AzureDevOps.Synchronizer.TfsIntegration.Diff;
-using BelroDor.AzureDevOps.Synchronizer.TfsIntegration.Services;
-using BelroDor.AzureDevOps.Synchronizer.TfsIntegration.TypedWrappers;
-using BelroDor.AzureDevOps.Synchronizer.Utils;
+using BelroDor.MTM.Interfaces;
+using BelroDor.MTM.Interfaces.TfsIntegration;
+using BelroDor.MTM.TfsIntegration.TypedWrappers;
+using BelroDor.AzureDevOps.Utils;
 
-namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration
+namespace BelroDor.MTM.TfsIntegration
 {
     public class TestCaseSynchronizer : ITestCaseSynchronizer
     {
@@ -25,12 +26,9 @@ namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration
         private const string NotAutomatedStatus = "Not Automated";
         private const string DefaultRelationType = "Microsoft.VSTS.Common.TestedBy-Reverse";
         private readonly ITagSynchronization tagSynchronization;
-        private readonly IWorkItemTrackingHttpClient workItemTrackingHttpClient;
+        private readonly WorkItemTrackingHttpClient workItemTrackingHttpClient;
         private readonly TestCase testCase;
         private readonly RelationTypes relationTypes;
-
-        private readonly TestCaseParser _testCaseParser;
-        private readonly SyncSettings _syncSettings;
 
         public bool IsNew { get; private set; }
 
@@ -136,17 +134,15 @@ namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration
 
         internal TestCase TestCase => testCase;
 
-        private ScenarioSyncHash _sourceHash;
+        private string _sourceHash;
         private readonly TestCaseChangeInfo testCaseChangeInfo;
 
-        public TestCaseSynchronizer(TestCase testCase, bool isNew, ITagSynchronization tagSynchronization, IWorkItemTrackingHttpClient workItemTrackingHttpClient, RelationTypes relationTypes, TestCaseParser testCaseParser, SyncSettings syncSettings)
+        public TestCaseSynchronizer(TestCase testCase, bool isNew, ITagSynchronization tagSynchronization, WorkItemTrackingHttpClient workItemTrackingHttpClient, RelationTypes relationTypes)
         {
             this.testCase = testCase;
             this.tagSynchronization = tagSynchronization;
             this.workItemTrackingHttpClient = workItemTrackingHttpClient;
             this.relationTypes = relationTypes;
-            _testCaseParser = testCaseParser;
-            _syncSettings = syncSettings;
             IsNew = isNew;
             // A new test case is dirty from the start so that Save always creates it on the
             // server.
@@ -225,17 +221,9 @@ namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration
             }
         }
 
-        public TValue GetCustomFieldValue<TValue>(string fieldIdentifier, TValue defaultValue = default(TValue))
-        {
-            return testCase.GetCustomFieldValue(fieldIdentifier, defaultValue);
-        }
+        public void Save() => Save(null);
 
-        public void SetCustomFieldValue<TValue>(string fieldIdentifier, TValue value)
-        {
-            testCase.SetCustomFieldValue(fieldIdentifier, value);
-        }
-
-        public void Save(string comment = null)
+        public void Save(string comment)
         {
             if (!IsDirty)
                 return;
@@ -281,9 +269,6 @@ namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration
 
             // Okay now move some stuff, try to be smart on how to modify as little test steps as possible   
             var newActions = new List<ITestAction>();
-            // This must run before CalculateStepDiff: the ignored leading steps are placed first
-            // and then excluded from the old steps being compared.
-            HandleLeadingIgnoredSteps(newActions);
             if (!CalculateStepDiff(testSteps, newActions))
                 return;
 
@@ -300,13 +285,11 @@ namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration
 
         private bool CalculateStepDiff(TestStepData[] testSteps, List<ITestAction> newActions)
         {
-            // Steps kept by HandleLeadingIgnoredSteps are already in newActions and are left out
-            // here, so the diff only touches the steps after them.
             var oldSteps = new Queue<ITestStep>(testCase.TestBase.Actions.OfType<ITestStep>()
                 .Where(s => !newActions.Contains(s)));
             var newSteps = new Queue<Tuple<ParameterizedString, ParameterizedString>>(testSteps.Select(s =>
-                new Tuple<ParameterizedString, ParameterizedString>(s.HtmlTitle.ToParameterizedString(),
-                    s.HtmlExpectedResult.ToParameterizedString())));
+                new Tuple<ParameterizedString, ParameterizedString>(new ParameterizedString(s.HtmlTitle),
+                    new ParameterizedString(s.HtmlExpectedResult))));
             
             var isModified = false;
             while (newSteps.Any())
@@ -495,7 +478,7 @@ namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration
                 .ToArray();
         }
 
-        public void SetAutomation(string fullTestMethodName, string assemblyFileName)
+        public void SetUnitTestImplementation(string fullTestMethodName, string assemblyFileName)
         {
             var testMethodId = GenerateTestMethodId(fullTestMethodName);
             testCase.AutomatedTestName = fullTestMethodName;
@@ -535,18 +518,18 @@ namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration
             };
 
             testCaseSourceData.Title =
-                _testCaseParser.ParseTitle(Title, testCaseSourceData.ParamValues.Any(), keywordParser);
+                TestCaseParser.ParseTitle(Title, testCaseSourceData.ParamValues.Any(), keywordParser);
             var testSteps = testCase.TestBase.Actions.OfType<ITestStep>().Select(ts => new TestStepData
             {
-                HtmlTitle = ts.Title.ToHtmlString(),
-                HtmlExpectedResult = ts.ExpectedResult.ToHtmlString()
+                HtmlTitle = ts.Title.ToString(),
+                HtmlExpectedResult = ts.ExpectedResult.ToString()
             }).ToArray();
             // Actions that are not plain test steps, such as shared step references, make the
             // count differ, so the source data is flagged as invalid.
             if (testSteps.Length != testCase.TestBase.Actions.Count)
-                testCaseSourceData.IsInvalid = true;
+                testCaseSourceData.IsValid = false;
 
-            testCaseSourceData.TestSteps.AddRange(FilterIgnoredSteps(testSteps)
+            testCaseSourceData.TestSteps.AddRange(testSteps
                 .SelectMany(ts => TestCaseParser.ParseStep(ts, keywordParser))
                 .Where(s => s != null));
 
@@ -586,7 +569,7 @@ namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration
                 if (!commentMatch.Success)
                     continue;
 
-                var hash = ScenarioSyncHash.Parse(commentMatch.Groups["hash"].Value);
+                var hash = commentMatch.Groups["hash"].Value;
                 var changeInfo = new TestCaseChangeInfo
                 {
                     LastChangedAt = TestCase.ChangedDate,
@@ -616,7 +599,7 @@ namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration
             return s1.Title.ToString().Equals(s2.Item1.ToString()) && s1.ExpectedResult.ToString().Equals(s2.Item2.ToString());
         }
 
-        public void SetSourceHash(ScenarioSyncHash localHash)
+        public void SetSourceHash(string localHash)
         {
             _sourceHash = localHash;
             // Setting the same hash as the last sync does not dirty the test case, but the hash is
@@ -635,33 +618,6 @@ namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration
             var testMethodId = new byte[16];
             Array.Copy(sha1.ComputeHash(Encoding.Unicode.GetBytes(fullTestMethodName)), testMethodId, testMethodId.Length);
             return new Guid(testMethodId);
-        }
-
-        private void HandleLeadingIgnoredSteps(List<ITestAction> newActions)
-        {
-            if (_syncSettings.IsConfigurationResolved && _syncSettings.Configuration.Customizations.IgnoreTestCaseSteps.Enabled)
-            {
-                var prefixes = _syncSettings.Configuration.Customizations.IgnoreTestCaseSteps.IgnoredPrefixes;
-                newActions.AddRange(TestCaseParser.GetLeadingPrefixedTestSteps(ts => ts.Title.ToHtmlString(),testCase.TestBase.Actions.OfType<ITestStep>(),prefixes));
-            }
-        }
-
-        private IEnumerable<TestStepData> FilterIgnoredSteps(IEnumerable<TestStepData> testSteps)
-        {
-            if (_syncSettings.IsConfigurationResolved && _syncSettings.Configuration.Customizations.IgnoreTestCaseSteps.Enabled)
-            {
-                var prefixes = _syncSettings.Configuration.Customizations.IgnoreTestCaseSteps.IgnoredPrefixes;
-                // Only leading steps are skipped, and only those whose plain-text title starts
-                // with an ignored prefix, compared without case. Matching steps after the first
-                // other step are kept.
-                return testSteps.SkipWhile(step =>
-                {
-                    var stepTitle = step.HtmlTitle.ToPlainText();
-                    return prefixes.Any(p => stepTitle.StartsWith(p, StringComparison.CurrentCultureIgnoreCase));
-                });
-            }
-
-            return testSteps;
         }
     }
 }

@@ -101,7 +101,7 @@ namespace BelroDor.MTM.TfsIntegration
                 // Wait blocks the caller; any failure arrives wrapped in an AggregateException,
                 // which is flattened below.
                 vssConnection.ConnectAsync().Wait();
-                EventTracker.TrackTfsAuthentication(settings.IsVsts, settings.IsInteractiveAuthentication, isSuccess: true);
+                EventTracker.TrackTfsAuthentication(settings.IsVsts, settings.IsInteractiveAuthentication, success: true);
             }
             catch (Exception e)
             {
@@ -109,7 +109,7 @@ namespace BelroDor.MTM.TfsIntegration
                 // else is rethrown unchanged with its stack.
                 if (EventTracker.IsNormalError(e))
                 {
-                    EventTracker.TrackTfsAuthentication(settings.IsVsts, settings.IsInteractiveAuthentication, isSuccess: false);
+                    EventTracker.TrackTfsAuthentication(settings.IsVsts, settings.IsInteractiveAuthentication, success: false);
                     throw new BelroDorException("Unable to authenticate to the TFS/VSTS server.", e.FlattenAggregateException());
                 }
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using BelroDor.AzureDevOps.Expressions;
 using BelroDor.AzureDevOps.Parsing;
 using BelroDor.AzureDevOps.Synchronization;

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Linq;
+
 namespace BelroDor.AzureDevOps.Analyzing;
 
 public class TestCaseParameters : List<TestCaseParameterData>

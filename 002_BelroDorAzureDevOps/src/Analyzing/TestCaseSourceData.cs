@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using BelroDor.AzureDevOps.Utils;
+using System.Linq;
 
 namespace BelroDor.AzureDevOps.Analyzing;
 

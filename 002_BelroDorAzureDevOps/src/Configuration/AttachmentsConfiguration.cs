@@ -28,7 +28,7 @@ namespace BelroDor.AzureDevOps.Configuration
             if (!Enabled)
                 return;
 
-            BelroDorConfigurationLoader.CheckPathExists(BaseFolder, "synchronization/attachments/baseFolder", shouldBeDirectory: true);
+            BelroDorConfigurationLoader.CheckPathExists(BaseFolder, "synchronization/attachments/baseFolder", isFolder: true);
 
         }
     }

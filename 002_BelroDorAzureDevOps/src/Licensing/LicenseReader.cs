@@ -98,10 +98,10 @@ namespace BelroDor.AzureDevOps.Licensing
             var licenseProduct = GetLicenseProduct(data);
             // Values that are not defined, or are None, are rejected because the four-bit fields
             // can hold any number from 0 to 15.
-            if (!Enum.IsDefined(typeof(LicenseProduct), licenseProduct) || (licenseProduct == LicenseProduct.None))
+            if (!Enum.IsDefined(typeof(LicenseProduct), licenseProduct) || (licenseProduct == LicenseProduct.Unknown))
                 throw new InvalidLicenseException("Invalid license product.");
             var licenseType = GetLicenseType(data);
-            if (!Enum.IsDefined(typeof(LicenseType), licenseType) || (licenseType == LicenseType.None))
+            if (!Enum.IsDefined(typeof(LicenseType), licenseType) || (licenseType == LicenseType.Unknown))
                 throw new InvalidLicenseException("Invalid license type.");
 
             // A scope length that runs past the end of the data throws here, and that error is

@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using Gherkin.Ast;
 using BelroDor.AzureDevOps.Configuration;
 using BelroDor.AzureDevOps.SpecFlow;
+using TechTalk.SpecFlow.Tracing;
 
 namespace BelroDor.AzureDevOps.Shared
 {

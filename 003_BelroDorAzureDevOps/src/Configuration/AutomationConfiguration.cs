@@ -13,8 +13,8 @@ namespace BelroDor.AzureDevOps.Configuration
 
         public void CheckConfiguration()
         {
-            // Undefined is the enum's value when the JSON leaves the strategy out.
-            if (Enabled && TestExecutionStrategy == TestExecutionStrategy.Undefined)
+            // Default is the enum's value when the JSON leaves the strategy out.
+            if (Enabled && TestExecutionStrategy == TestExecutionStrategy.Default)
                 throw new BelroDorConfigurationException("'synchronization/automation/testExecutionStrategy' must be specified when automation is enabled. Check http://links.example/belrodorautomatedtc for details about the execution strategies.");
         }
     }

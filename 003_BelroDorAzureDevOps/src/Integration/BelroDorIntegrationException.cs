@@ -1,7 +1,5 @@
 using System;
 using BelroDor.AzureDevOps.Utils;
-using Microsoft.VisualStudio.Services.Common;
-using Microsoft.VisualStudio.Services.WebApi;
 
 namespace BelroDor.AzureDevOps.Integration
 {

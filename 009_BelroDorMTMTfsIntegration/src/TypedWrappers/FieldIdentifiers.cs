@@ -24,6 +24,7 @@ namespace BelroDor.MTM.TfsIntegration.TypedWrappers
         /// </summary>
         public const string Steps = "Microsoft.VSTS.TCM.Steps";
         public const string LocalDataSource = "Microsoft.VSTS.TCM.LocalDataSource";
+        public const string Parameters = "Microsoft.VSTS.TCM.Parameters";
         public const string ChangedDate = "System.ChangedDate";
         public const string History = "System.History";
     }

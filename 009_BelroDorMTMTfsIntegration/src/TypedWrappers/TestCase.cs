@@ -114,6 +114,12 @@ namespace BelroDor.MTM.TfsIntegration.TypedWrappers
             set => fieldTracker.Set(FieldIdentifiers.TeamProject, value);
         }
 
+        public string Parameters
+        {
+            get => fieldTracker.GetOrDefault(FieldIdentifiers.Parameters, "");
+            set => fieldTracker.Set(FieldIdentifiers.Parameters, value);
+        }
+
         public List<ParsedWorkItemRelation> Relations => relations.Items;
         
         public DateTime ChangedDate => fieldTracker.Get<DateTime>(FieldIdentifiers.ChangedDate);

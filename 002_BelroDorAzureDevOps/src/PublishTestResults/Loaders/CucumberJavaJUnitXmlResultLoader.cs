@@ -1,4 +1,3 @@
-using BelroDor.AzureDevOps.Extensions;
 using BelroDor.AzureDevOps.Tracing;
 using System;
 using System.IO;

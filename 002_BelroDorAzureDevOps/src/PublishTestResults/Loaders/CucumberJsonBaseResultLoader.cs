@@ -6,8 +6,6 @@ using Newtonsoft.Json.Serialization;
 
 using BelroDor.AzureDevOps.Tracing;
 
-using TestOutcome = Microsoft.TeamFoundation.TestManagement.WebApi.TestOutcome;
-
 namespace BelroDor.AzureDevOps.PublishTestResults.Loaders
 {
     /// <summary>

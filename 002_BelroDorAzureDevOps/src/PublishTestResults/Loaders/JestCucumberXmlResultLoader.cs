@@ -2,8 +2,6 @@ using System.IO;
 
 using BelroDor.AzureDevOps.PublishTestResults;
 
-using TestOutcome = Microsoft.TeamFoundation.TestManagement.WebApi.TestOutcome;
-
 namespace BelroDor.AzureDevOps.PublishTestResults.Loaders
 {
     /// <summary>

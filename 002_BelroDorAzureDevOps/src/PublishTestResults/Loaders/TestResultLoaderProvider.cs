@@ -1,4 +1,3 @@
-using BelroDor.AzureDevOps.CucumberJson;
 using BelroDor.AzureDevOps.Plugins;
 using BelroDor.AzureDevOps.Tracing;
 

@@ -1,5 +1,4 @@
 using System;
-using BelroDor.AzureDevOps.ExecutionReport;
 using BelroDor.AzureDevOps.Projects;
 
 namespace BelroDor.AzureDevOps.SpecFlow.Generator

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using TechTalk.SpecFlow.Configuration;
 using TechTalk.SpecFlow.Generator.Interfaces;
 using TechTalk.SpecFlow.Generator.Project;
 
@@ -40,7 +41,10 @@ namespace BelroDor.MTM.Synchronizer
                     ProjectName = projectName,
                     AssemblyName = Property("AssemblyName") ?? projectName,
                     DefaultNamespace = Property("RootNamespace") ?? projectName,
-                    ProjectPlatformSettings = new ProjectPlatformSettings()
+                    ProjectPlatformSettings = new ProjectPlatformSettings(),
+                    ConfigurationHolder = File.Exists(Path.Combine(projectFolder, "specflow.json"))
+                        ? new SpecFlowConfigurationHolder(ConfigSource.Json, File.ReadAllText(Path.Combine(projectFolder, "specflow.json")))
+                        : new SpecFlowConfigurationHolder()
                 }
             };
 

@@ -1,13 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BoDi;
 using TechTalk.SpecFlow.Generator;
 using TechTalk.SpecFlow.Generator.Interfaces;
+using TechTalk.SpecFlow.UnitTestProvider;
 
 namespace BelroDor.MTM.Synchronizer.Generator
 {
     /// <summary>
     /// On .NET there are no application domains: the served SpecFlow generator runs in this
-    /// process, and the generator folder is only remembered.
+    /// process. It writes MsTest code, with the BelroDor.MTM generator plug-in when the generator
+    /// folder holds it.
     /// </summary>
     public class RemoteAppDomainTestGeneratorFactory : IRemoteAppDomainTestGeneratorFactory
     {
@@ -38,7 +43,14 @@ namespace BelroDor.MTM.Synchronizer.Generator
         public ITestGenerator CreateGenerator(ProjectSettings projectSettings, IEnumerable<GeneratorPluginInfo> generatorPlugins)
         {
             EnsureInitialized();
-            return testGeneratorFactory.CreateGenerator(projectSettings, generatorPlugins);
+            var unitTestProvider = new UnitTestProviderConfiguration();
+            unitTestProvider.UseUnitTestProvider("mstest");
+            var host = new ObjectContainer();
+            host.RegisterInstanceAs(unitTestProvider);
+            var plugin = generatorFolder == null ? null : Path.Combine(generatorFolder, "BelroDor.MTM.dll");
+            var plugins = File.Exists(plugin) ? generatorPlugins.Append(new GeneratorPluginInfo(plugin)) : generatorPlugins;
+            var container = new GeneratorContainerBuilder().CreateContainer(projectSettings.ConfigurationHolder, projectSettings, plugins, host);
+            return container.Resolve<ITestGenerator>();
         }
 
         public void Cleanup()
