@@ -1,4 +1,5 @@
 using Microsoft.VisualStudio.Services.Client;
+using Microsoft.VisualStudio.Services.Client.Interactive;
 using Microsoft.VisualStudio.Services.Common;
 using BelroDor.AzureDevOps.Configuration;
 

@@ -19,12 +19,12 @@ namespace BelroDor.AzureDevOps.TfsIntegration.TypedWrappers
 
         public static DateTime GetCreatedDate(this WorkItem workItem)
         {
-            return workItem.GetFieldValue(FieldRefName.WorkItemCreatedDate, default(DateTime));
+            return workItem.GetFieldValue(FieldIdentifiers.CreatedDate, default(DateTime));
         }
 
         public static string GetTitle(this WorkItem workItem)
         {
-            return workItem.GetFieldValue<string>(FieldRefName.WorkItemTitle, null);
+            return workItem.GetFieldValue<string>(FieldIdentifiers.Title, null);
         }
     }
 }
