@@ -134,7 +134,8 @@ namespace BelroDor.MTM.TfsIntegration
         static string[][] ParseTable(string tableHtml)
         {
             var rowRegex = new Regex("<tr.*?>(?<row>.*?)</tr>", RegexOptions.IgnoreCase);
-            var cellRegex = new Regex("<td.*?>(?<cell>.*?)</td>", RegexOptions.IgnoreCase);
+            // Header cells are written as <th><i>...</i></th>, data cells as <td>...</td>.
+            var cellRegex = new Regex("<t[dh].*?>(?:<i>)?(?<cell>.*?)(?:</i>)?</t[dh]>", RegexOptions.IgnoreCase);
 
             var tableData = new List<List<string>>();
             foreach (Match row in rowRegex.Matches(tableHtml))

@@ -12,6 +12,15 @@ namespace BelroDor.MTM.CLI
     {
         public static string ReadPassword(char mask)
         {
+            // Redirected input has no keys to read and nothing to hide: the line is read as it is,
+            // and its end cancels as ESC does.
+            if (Console.IsInputRedirected)
+            {
+                var line = Console.ReadLine();
+                Console.WriteLine();
+                return line ?? throw new OperationCanceledException();
+            }
+
             const int BACKSPACE = 8;
             const int DEL = 127;
             int[] NAVIGATION_KEYS = { 0, BACKSPACE, DEL };

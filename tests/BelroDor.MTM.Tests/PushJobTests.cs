@@ -47,13 +47,15 @@ namespace BelroDor.MTM.Tests
         public void Force_updates_a_test_case_whose_scenario_did_not_change()
         {
             using var run = new ProgramRun();
+            // A data table stored as text reads back as a doc string, not as the scenario's table.
+            Assert.Equal(0, run.Run(Push("--syncDataTableAsText")));
+
             Assert.Equal(0, run.Run(Push()));
+            Assert.Contains("test case #3 is up-to-date with scenario Divide two numbers", run.Output);
 
-            // The steps' form changes with --useExpectedResult, their scenario does not.
-            Assert.Equal(0, run.Run(Push("--useExpectedResult", "--force")));
-
+            Assert.Equal(0, run.Run(Push("--force")));
             Assert.Contains("test case #3 updated from scenario Divide two numbers", run.Output);
-            Assert.Equal(2, TestCase(3).Rev);
+            Assert.Contains("&lt;table", Field(3, "Microsoft.VSTS.TCM.Steps"));
         }
     }
 }

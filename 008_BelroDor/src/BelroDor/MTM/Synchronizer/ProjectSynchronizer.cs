@@ -98,6 +98,8 @@ namespace BelroDor.MTM.Synchronizer
         void SynchronizeScenariosInternal()
         {
             BddProject = Settings.CreateSyncProjectLoader().LoadProject();
+            if (BddProject.UsesSpecFlowPlusExcel)
+                GherkinParser = new ExcelExamplesGherkinParser(Settings.DefaultCulture);
             var featureFileCount = BddProject.FeatureFiles.Count();
             Settings.OutputWriter.WriteLine(string.Format("Loaded {0} feature files from project '{1}'.", featureFileCount, Path.GetFileName(Settings.ProjectFilePath)));
 
@@ -332,7 +334,7 @@ namespace BelroDor.MTM.Synchronizer
             return r;
         }
 
-        private static Assembly LoadSpecFlowPlusExcelPlugin()
+        internal static Assembly LoadSpecFlowPlusExcelPlugin()
         {
             string specFlowPlusName = "SpecFlow.Plus.Excel.SpecFlowPlugin.dll";
             var entryAssemblyLocation = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);

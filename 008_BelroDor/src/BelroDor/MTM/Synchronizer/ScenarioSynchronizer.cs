@@ -418,7 +418,7 @@ namespace BelroDor.MTM.Synchronizer
             testCaseData.Title = string.Format("{0}: {1}", scenaroiDefinitionContext.ScenarioDefinition.Keyword, scenaroiDefinitionContext.ScenarioDefinition.Name);
             // Link and id tags are kept out of the plain tags because they are synchronized as
             // links or identify the test case.
-            var ignoredPrefixes = new[] { "tc:", "tfs:" }.Concat(settings.WorkItemLinkPrefixes.Select(p => p.Prefix + ":"));
+            var ignoredPrefixes = new[] { "tc:", "tfs:", settings.BranchTagPrefix }.Where(p => p != null).Concat(settings.WorkItemLinkPrefixes.Select(p => p.Prefix + ":"));
             testCaseData.Tags =
                     scenaroiDefinitionContext.Tags.Select(t => t.Name.TrimStart('@'))
                     .Where(t => !ignoredPrefixes.Any(t.StartsWith))

@@ -60,7 +60,11 @@ namespace BelroDor.MTM.Synchronizer.Generator
 
             if (generator == null)
             {
-                generator = remoteAppDomainTestGeneratorFactory.CreateGenerator(specFlowProject.ProjectSettings, Enumerable.Empty<TechTalk.SpecFlow.Generator.GeneratorPluginInfo>());
+                // SpecFlow 3 takes the generator plug-ins from its caller, not from the configuration.
+                var plugins = (specFlowProject as MsBuildSpecFlowProject)?.UsesSpecFlowPlusExcel == true
+                    ? new[] { new TechTalk.SpecFlow.Generator.GeneratorPluginInfo(ProjectSynchronizer.LoadSpecFlowPlusExcelPlugin().Location) }
+                    : Enumerable.Empty<TechTalk.SpecFlow.Generator.GeneratorPluginInfo>();
+                generator = remoteAppDomainTestGeneratorFactory.CreateGenerator(specFlowProject.ProjectSettings, plugins);
             }
         }
 

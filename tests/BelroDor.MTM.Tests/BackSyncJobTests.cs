@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.Linq;
+using BelroDor.MTM.Synchronizer;
+using Xunit;
+
+namespace BelroDor.MTM.Tests
+{
+    /// <summary>
+    /// Job 6, back sync (-b): without a licence file the run stops at the licence check; behind it,
+    /// a test case changed on the server flows back into the feature file, and a change on both
+    /// sides asks which one to keep.
+    /// </summary>
+    public class BackSyncJobTests
+    {
+        private static readonly string[] Push = { "--tfsUrl", ProgramRun.ProjectUrl, "--user", "me", "--password", "pw", "--disableStats" };
+
+        [Fact]
+        public void Back_sync_stops_at_the_licence_check_without_a_licence()
+        {
+            using var run = new ProgramRun();
+            Assert.Equal(100, run.Run(Push.Append("-b").ToArray()));
+            Assert.Contains("Your license type does not allow two-way synchronization.", run.Output);
+            Assert.DoesNotContain("@tc:", run.ReadFeature("Add.feature"));
+        }
+
+        [Fact]
+        public void A_title_changed_on_the_server_flows_back_into_the_feature_file()
+        {
+            using var run = new ProgramRun();
+            Assert.Equal(0, run.Run(Push));
+            BehindLicenceCheck.ChangeOnServer(BehindLicenceCheck.TestCaseId(run, "Divide.feature"), "System.Title", "Scenario: Divide ten by two");
+
+            using var sync = new BehindLicenceCheck(run);
+            sync.SynchronizeFeatureFile(sync.BddProject.FeatureFiles.Last());
+
+            Assert.Equal(new[] { ScenarioSyncAction.UseRemote, ScenarioSyncAction.UpdateAutomation }, sync.Actions);
+            Assert.Contains("Scenario: Divide ten by two", run.ReadFeature("Divide.feature"));
+            // The step's table comes back with its header row.
+            Assert.Matches(@"\|\s*result\s*\|\s+\|\s*5\s*\|", run.ReadFeature("Divide.feature"));
+        }
+
+        [Fact]
+        public void A_change_on_both_sides_asks_and_R_takes_the_server_version()
+        {
+            using var run = new ProgramRun();
+            Assert.Equal(0, run.Run(Push));
+            BehindLicenceCheck.ChangeOnServer(BehindLicenceCheck.TestCaseId(run, "Divide.feature"), "System.Title", "Scenario: Divide ten by two");
+            run.WriteFeature("Divide.feature", run.ReadFeature("Divide.feature").Replace("When I divide by 2", "When I divide by 5"));
+
+            var oldIn = Console.In;
+            Console.SetIn(new StringReader("x\nR\n"));
+            using var sync = new BehindLicenceCheck(run);
+            try
+            {
+                sync.SynchronizeFeatureFile(sync.BddProject.FeatureFiles.Last());
+            }
+            finally
+            {
+                Console.SetIn(oldIn);
+            }
+
+            Assert.Contains("(L - Local, R - Remote, S - Skip)", sync.Output.ToString());
+            Assert.Equal(new[] { ScenarioSyncAction.UseRemote, ScenarioSyncAction.UpdateAutomation }, sync.Actions);
+            var divide = run.ReadFeature("Divide.feature");
+            Assert.Contains("Scenario: Divide ten by two", divide);
+            Assert.Contains("When I divide by 2", divide);
+        }
+    }
+}
