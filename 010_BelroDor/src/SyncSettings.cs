@@ -15,7 +15,7 @@ namespace BelroDor
     /// Holds the sync settings. Configuration must be assigned before it is read; the other
     /// properties can be used without it.
     /// </summary>
-    public class SyncSettings : ISyncSettings
+    public partial class BelroDorSettings : IBelroDorSettings
     {
         /// <summary>
         /// The force levels run from 0 (not forced) up to 4. ForceSynchronizationLevel holds one of
@@ -111,7 +111,7 @@ namespace BelroDor
         /// Exposes the same FieldUpdaters list through the interface, so changes to the list are
         /// visible there too.
         /// </summary>
-        IEnumerable<IFieldUpdater> ISyncSettings.FieldUpdaters => FieldUpdaters;
+        IEnumerable<IFieldUpdater> IBelroDorSettings.FieldUpdaters => FieldUpdaters;
         public bool EnableCreatingScenariosForNewTestCases { get; set; }
         public string BranchTagPrefix { get; set; }
         /// <summary>

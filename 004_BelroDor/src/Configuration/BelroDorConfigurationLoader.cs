@@ -168,7 +168,7 @@ public class BelroDorConfigurationLoader : IBelroDorConfigurationLoader
                 config.Warnings.Add(new ConfigurationWarning(
                         ConfigurationWarningCode.StrictConfigFileValidationFailed,
                         $"Strict config file validation failed. This might be caused by an unknown setting in the file. Use --verbose option for more details. Please contact support if you cannot resolve it. Error message: {strictValidationWarningMessage}", configFilePath,
-                        _configDeserializer.GetFormattedJson(configFileContent, indent: true)));
+                        _configDeserializer.GetFormattedJson(configFileContent, maskSensitiveData: true)));
             }
         }
         catch (Exception ex)

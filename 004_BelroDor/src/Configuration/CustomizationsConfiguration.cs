@@ -153,9 +153,9 @@ namespace BelroDor.Configuration
                 // runs.
                 foreach (var suite in Suites)
                 {
-                    // Each suite entry must resolve to at most one suite and may omit a search
-                    // criterion.
-                    suite.CheckConfiguration(multipleMatchSupported: false, requireOneSearch: false);
+                    // Each suite entry may omit a search criterion (then the test plan's root suite
+                    // is meant).
+                    suite.CheckConfiguration(allowRootSuite: true);
                 }
             }
 

@@ -25,7 +25,7 @@ namespace BelroDor.Configuration
         {
             // Checked before the switch so the missing value gets its own message instead of the
             // generic invalid value one.
-            if (TcmSolution == JiraTcmSolution.NotSpecified)
+            if (TcmSolution == JiraTcmSolution.Undefined)
                 throw new BelroDorConfigurationException(ConfigErrorCode.JiraInvalidTcmSolution, "The 'tcmSolution' setting must be specified for 'jira' configuration.");
 
             switch (TcmSolution)
@@ -358,9 +358,8 @@ namespace BelroDor.Configuration
                 if (TestSuite == null)
                     throw new BelroDorConfigurationException(ConfigErrorCode.RemoteScopeSuiteNotSpecified, "The 'testSuite' setting of 'remote/scope' must be specified if 'type' is set to 'testSuite'.");
 
-                // Suites used as a remote scope are validated without traceability and without
-                // test parameters.
-                TestSuite.CheckConfiguration(traceabilityRequired: false, allowTestParameters: false);
+                // Suites used as a remote scope get the plain test suite check.
+                TestSuite.CheckConfiguration();
             }
         }
     }

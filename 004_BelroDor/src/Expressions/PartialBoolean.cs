@@ -5,5 +5,8 @@ namespace BelroDor.Expressions;
 /// </summary>
 public enum PartialBoolean
 {
-    True, False, Maybe
+    True, False, Maybe,
+    // The names that the expression classes use for Maybe.
+    Indeterminate = Maybe,
+    CannotDetermine = Maybe
 }

@@ -76,7 +76,7 @@ namespace BelroDor.Gherkin
 
         protected override CodeSpan ExtendTagSpanToDelete(CodeSpan tagSourceSpan)
         {
-            return CodeFile.ExtendSpan(tagSourceSpan, null, CodeFile.IsInlineWhitespace);
+            return CodeFile.ExtendSpan(tagSourceSpan, null, Utils.Code.CodeFile.IsInlineWhitespace);
         }
 
         /// <summary>
@@ -133,11 +133,11 @@ namespace BelroDor.Gherkin
                     localArtifact: localArtifact, sourceReference: SourceReference);
             }
 
-            // Both texts are rendered the same way, without background steps and with the
+            // Both texts are rendered the same way, without examples, background steps and
             // inherited tags, so the comparison only reacts to changes that belong to this
             // scenario.
-            string oldTestCaseText = _formatter.GetScenarioText(localArtifactSyncData, includeBackgroundSteps: false, tags: inheritedTags, addTrailingNewLine: true);
-            string newTestCaseText = _formatter.GetScenarioText(transformedRemoteTestCase, includeBackgroundSteps: false, tags: inheritedTags, addTrailingNewLine: true);
+            string oldTestCaseText = _formatter.GetScenarioText(localArtifactSyncData, includeExamples: false, excludeTags: inheritedTags, excludeBackground: true);
+            string newTestCaseText = _formatter.GetScenarioText(transformedRemoteTestCase, includeExamples: false, excludeTags: inheritedTags, excludeBackground: true);
 
             var resourceTagTexts = GetResourceTagTexts(localTestCase, resourceLinks);
             if (!oldTestCaseText.Equals(newTestCaseText) || HasResourceTagsChanged(localTestCase, resourceTagTexts, localArtifactSyncData))

@@ -77,7 +77,7 @@ namespace BelroDor.Gherkin
         {
             if (scenario is ScenarioOutline scenarioOutline)
             {
-                return ParameterizedText.Parse(text, ParamRe, null, null,
+                return ParameterizedText.Parse(text, ParamRe, null,
                     match =>
                     {
                         Group nameGroup = match.Groups["name"];

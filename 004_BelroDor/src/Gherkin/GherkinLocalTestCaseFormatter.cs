@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using BelroDor.Analyzing;
-using BelroDor.Generation;
 using BelroDor.Parsing;
 using BelroDor.Utils;
 

@@ -8,7 +8,6 @@ using BelroDor.Analyzing;
 using BelroDor.IO;
 using BelroDor.Parsing;
 using BelroDor.Plugins;
-using BelroDor.Reporting;
 using BelroDor.Synchronization;
 using BelroDor.Utils;
 using BelroDor.Utils.Code;
@@ -65,7 +64,7 @@ namespace BelroDor.Gherkin
 
             // A file with no Feature has no language header, so the parser's default dialect is
             // used. Otherwise the feature's own language selects the keywords.
-            var gherkinDialect = gherkinDocument.Feature == null ? _innerGherkinParser.DialectProvider.DefaultDialect : _innerGherkinParser.DialectProvider.GetDialect(gherkinDocument.Feature.Language);
+            var gherkinDialect = gherkinDocument.Feature == null ? _innerGherkinParser.DialectProvider.DefaultDialect : _innerGherkinParser.DialectProvider.GetDialect(gherkinDocument.Feature.Language, gherkinDocument.Feature.Location);
             GherkinKeywordParser keywordParser = new GherkinKeywordParser(gherkinDialect);
             GherkinLocalTestCaseFormatter formatter = new GherkinLocalTestCaseFormatter(keywordParser);
             EditableCodeFile codeFile = EditableCodeFile.Load(gherkinDocument.GetSourceFilePath(), args.CommandContext.FileSystem);

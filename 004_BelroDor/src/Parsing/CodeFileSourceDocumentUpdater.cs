@@ -136,7 +136,7 @@ namespace BelroDor.Parsing
             if (oldTag?.SourceSpan == null)
             {
                 Tracer.TraceWarning(WarningCode.UpdaterUnableToFindExistingTag, "Unable to find existing local artifact tag '" + oldTagName + "'. Adding the new tag '" + newTagName + "' instead of replacing the old one.",
-                                    localArtifact: localArtifact, source: SourceReference);
+                                    localArtifact: localArtifact, sourceReference: SourceReference);
                 SetArtifactLink(localArtifact, newIdLink);
             }
             else
@@ -167,7 +167,7 @@ namespace BelroDor.Parsing
             if (oldTag?.SourceSpan == null)
             {
                 Tracer.TraceWarning(WarningCode.UpdaterUnableToFindExistingTagForRemove, "Unable to find existing local artifact tag '" + oldTagName + "'.", 
-                                    localArtifact: localArtifact, source: SourceReference);
+                                    localArtifact: localArtifact, sourceReference: SourceReference);
             }
             else
             {

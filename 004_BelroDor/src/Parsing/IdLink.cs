@@ -8,5 +8,10 @@ namespace BelroDor.Parsing
     public class IdLink : ResourceLink
     {
         public ManagedWorkItemIdentifier Id { get; }
+
+        public IdLink(ManagedWorkItemIdentifier id, string linkPrefix) : base(id.ToString(), GeneralWorkItemArtifactType, linkPrefix)
+        {
+            Id = id;
+        }
     }
 }

@@ -9,7 +9,7 @@ namespace BelroDor.Utils
     /// </summary>
     internal static class LogicalPathUtils
     {
-        public static string GetName(string path)
+        public static string GetName(this string path)
         {
             if (path == null)
                 throw new ArgumentNullException(nameof(path));
@@ -26,7 +26,7 @@ namespace BelroDor.Utils
             return path.Substring(lastSeparatorPosition+1);
         }
 
-        public static string GetFolder(string path)
+        public static string GetFolder(this string path)
         {
             if (path == null)
                 throw new ArgumentNullException(nameof(path));
@@ -41,7 +41,7 @@ namespace BelroDor.Utils
             return path.Substring(0, lastSeparatorPosition);
         }
 
-        public static string GetNameWithoutExtension(string path)
+        public static string GetNameWithoutExtension(this string path)
         {
             if (path == null)
                 throw new ArgumentNullException(nameof(path));

@@ -10,7 +10,7 @@ namespace BelroDor.Utils
         /// lines are ignored when picking it. Tabs and spaces are matched literally, so "\t" and "
         /// " count as different indentation.
         /// </summary>
-        public static string RemoveIndentation(string text)
+        public static string RemoveIndentation(this string text)
         {
             if (string.IsNullOrEmpty(text))
                 return text;
@@ -46,7 +46,7 @@ namespace BelroDor.Utils
         /// Strips one character from each end only when both match; "'x'" gives "x", a single "'"
         /// is left as is.
         /// </summary>
-        public static string TrimCharsAround(string text, char startChar, char? endChar = null)
+        public static string TrimCharsAround(this string text, char startChar, char? endChar = null)
         {
             if (text == null)
                 return null;

@@ -105,7 +105,7 @@ namespace BelroDor.Expressions
                 // Comparison is ordinal and case-sensitive, and the tag name must not be null.
                 if (!tagName.Equals(this._tagName))
                     return false;
-                evaluationContext?.RegisterLiteralMatch<TagLiteral>(tagName, (ILogicalExpressionNode)this);
+                evaluationContext?.RegisterLiteralMatch<TagLiteral>(tagName, this);
                 return true;
             }
 
@@ -141,7 +141,7 @@ namespace BelroDor.Expressions
                 Match match = this._tagNameRe.Match(tagName);
                 if (!match.Success)
                     return false;
-                evaluationContext?.RegisterLiteralMatch<RegexTagLiteral>(match.Value, (ILogicalExpressionNode)this);
+                evaluationContext?.RegisterLiteralMatch<RegexTagLiteral>(match.Value, this);
                 // Group 0 is the whole match, so only the real groups are registered, and each
                 // position is shifted by the token's index to point into the full expression text.
                 foreach (Group group in match.Groups.OfType<Group>().Skip<Group>(1).Where<Group>((Func<Group, bool>)(g => g.Success)))

@@ -1,6 +1,6 @@
 #nullable disable
 using BelroDor.Analyzing;
-using BelroDor.Configuration.CustomizationsConfiguration;
+using static BelroDor.Configuration.CustomizationsConfiguration;
 using BelroDor.Gherkin;
 using BelroDor.Integration;
 using BelroDor.Integration.Helpers;

@@ -10,7 +10,6 @@ using BelroDor.Plugins;
 using BelroDor.Shared;
 using BelroDor.Tracing;
 using BelroDor.Utils;
-using BelroDor.Parsing.Gherkin;
 using BelroDor.Expressions;
 using WorkItemIdentifier = BelroDor.Analyzing.WorkItemIdentifier;
 using Path = BelroDor.IO.Path;
@@ -40,7 +39,7 @@ namespace BelroDor.Synchronization
             var udKeyWithId = SharedBelroDorServices.FindTestCaseIdFromTags(tags.Select(t => t.Name), _settings.Configuration,
                 (tagPrefix, testCaseLinkTags) =>
                 {
-                    throw new BelroDorException(ErrorCode.MultipleTestCaseTagsWithSamePrefix,
+                    throw new BelroDorException(ErrorCode.SyncMultipleTestCaseTagsWithSamePrefix,
                         $"The local test case contains multiple tags with the same '{tagPrefix}' prefix.");
                 });
 
@@ -92,7 +91,7 @@ namespace BelroDor.Synchronization
             if (refs.Length > 1)
             {
                 throw new BelroDorException(
-                    ErrorCode.MultipleRequirementTagsWithSamePrefix,
+                    ErrorCode.SyncArtifactContainsMultipleTagsWithIdPrefix,
                     $"The artifact contains multiple tags with the same '{usedTag}' prefix.");
             }
 
@@ -187,7 +186,7 @@ namespace BelroDor.Synchronization
         {
             return GetLinkDataInternal(artifactSyncContext.LocalArtifact,
                 linkSpecifications,
-                (tag, spec) => artifactSyncContext.CommandContext.Tracer.TraceWarning(WarningCode.RequirementSyncLinkTagWithTestCaseRelationship, $"The tag '{tag.GetNameWithAt()}' defines a link of relationship '{spec.Type}', that is defined for Test Case links, but it is used on a requirement. Override the link type for the requirement using the configuration setting 'customizations/requirementSynchronization/requirements[]/links[]/relationship'. See https://links.example/warnings/w5142 for details.", null, null, null, artifactSyncContext));
+                (tag, spec) => artifactSyncContext.CommandContext.Tracer.TraceWarning(WarningCode.SyncInheritedLinkRelationship, $"The tag '{tag.GetNameWithAt()}' defines a link of relationship '{spec.Type}', that is defined for Test Case links, but it is used on a requirement. Override the link type for the requirement using the configuration setting 'customizations/requirementSynchronization/requirements[]/links[]/relationship'. See https://links.example/warnings/w5142 for details.", null, null, null, artifactSyncContext));
         }
 
         private LinkData[] GetLinkDataInternal(
@@ -288,7 +287,7 @@ namespace BelroDor.Synchronization
             if (!fileSystem.File.Exists(filePath))
             {
 
-                throw new BelroDorException(ErrorCode.MissingFileToAttach,
+                throw new BelroDorException(ErrorCode.SyncAttachedFileNotFound,
                     $"Unable to attach file: Could not find file '{filePath}'. Did you forget to set the base folder for attached files using the 'synchronization/attachments/baseFolder' setting in the belrodor.json configuration file?");
             }
 

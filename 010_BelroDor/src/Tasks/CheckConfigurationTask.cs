@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using BelroDor.Configuration;
-using BelroDor.Configuration.CustomizationsConfiguration;
+using static BelroDor.Configuration.CustomizationsConfiguration;
 using BelroDor.Expressions;
 using BelroDor.Integration;
 using BelroDor.Integration.Authentication;

@@ -1,5 +1,5 @@
 using BelroDor.Configuration;
-using BelroDor.Configuration.CustomizationsConfiguration;
+using static BelroDor.Configuration.CustomizationsConfiguration;
 using BelroDor.Licensing;
 using BelroDor.Plugins;
 using BelroDor.Synchronization;

@@ -1,3 +1,4 @@
+using BelroDor.Integration.TestCaseManagement;
 using BelroDor.Synchronization;
 
 namespace BelroDor.Integration.AzureDevOps;

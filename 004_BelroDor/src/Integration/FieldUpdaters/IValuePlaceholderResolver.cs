@@ -16,6 +16,11 @@ public interface IValuePlaceholderResolver
     /// </summary>
     object ResolveTestRunPlaceholders(ITestRunContext testRunContext, object objectValue, string defaultValueLoaderName = null);
     object ResolveTestResultPlaceholders(ITestResultContext testResultContext, object objectValue, string defaultValueLoaderName = null);
+    /// <summary>
+    /// Resolves the given placeholders (plus environment variables and the line break) of a test
+    /// result setting.
+    /// </summary>
+    object ResolveTestResultPlaceholders(IPublishTestResultContext publishTestResultContext, object objectValue, System.Collections.Generic.Dictionary<string, System.Func<IPublishTestResultContext, string, string>> additionalReplaces, string newLine = null);
 
     /// <summary>
     /// Runs the named loader on a string value.

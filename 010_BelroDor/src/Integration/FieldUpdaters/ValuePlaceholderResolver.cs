@@ -314,6 +314,12 @@ namespace BelroDor.Integration.FieldUpdaters
             return ResolvePlaceholders(testResultContext, objectValue, regex, _testResultReplaces.Value, defaultValueLoaderName: defaultValueLoaderName);
         }
 
+        public object ResolveTestResultPlaceholders(IPublishTestResultContext publishTestResultContext, object objectValue, Dictionary<string, Func<IPublishTestResultContext, string, string>> additionalReplaces, string? newLine = null)
+        {
+            var replaces = additionalReplaces ?? new Dictionary<string, Func<IPublishTestResultContext, string, string>>();
+            return ResolvePlaceholders(publishTestResultContext, objectValue, CreateRegex(replaces), replaces, newLine);
+        }
+
         /// <summary>
         /// Returns the value unchanged when no loader is registered under that name.
         /// </summary>

@@ -1,6 +1,6 @@
 using BelroDor.Analyzing;
 using BelroDor.Configuration;
-using BelroDor.Configuration.CustomizationsConfiguration;
+using static BelroDor.Configuration.CustomizationsConfiguration;
 using BelroDor.Integration;
 using BelroDor.Tracing;
 using System.Collections.Generic;

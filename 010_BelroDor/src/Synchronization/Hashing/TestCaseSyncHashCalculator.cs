@@ -1,5 +1,5 @@
 using BelroDor.Analyzing;
-using BelroDor.Configuration.CustomizationsConfiguration;
+using static BelroDor.Configuration.CustomizationsConfiguration;
 using BelroDor.Integration;
 using BelroDor.Tracing;
 using System;

@@ -216,7 +216,7 @@ namespace BelroDor.Synchronization.Hashing
 
         private readonly IBelroDorTracer _tracer;
 
-        public int HashVersion => VERSION;
+        public virtual int HashVersion => VERSION;
         protected virtual string HashPrefix => HASH_PREFIX;
 
         /// <summary>

@@ -1,5 +1,5 @@
 using BelroDor.Expressions;
-using BelroDor.Expressions.LogicalExpressions;
+using static BelroDor.Expressions.LogicalExpressions;
 using BelroDor.Telemetry;
 
 namespace BelroDor.Tasks.Feed
