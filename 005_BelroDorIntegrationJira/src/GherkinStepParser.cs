@@ -46,7 +46,7 @@ namespace BelroDor.Integration.Jira
             return new GherkinLocalTestCaseFormatter(keywordParser);
         }
 
-        public virtual TestStepData[] ParseSteps(string gherkinText, out TestCaseParameters[] testCaseParameterValues)
+        public virtual TestStepData[] ParseSteps(string gherkinText, out TestCaseDataRow[] testCaseParameterValues)
         {
             // Parameters stay null unless the text parses as a scenario outline, including when
             // parsing fails or the text is empty.
@@ -93,13 +93,13 @@ namespace BelroDor.Integration.Jira
 
                 if (isSceneroOutline)
                 {
-                    var parameters = new List<TestCaseParameters>();
+                    var parameters = new List<TestCaseDataRow>();
                     foreach (var examples in ((ScenarioOutline)firstScenario).Examples)
                     {
                         string[] tableHeader = examples.TableHeader.Cells.Select(c => c.Value).ToArray();
                         // Cells are matched to headers by position, so a row with more cells than
                         // the header would throw and fall into the warning path.
-                        parameters.AddRange(examples.TableBody.Select(tr => new TestCaseParameters(tr.Cells.Select((c, cellIndex) => new TestCaseParameterData(tableHeader[cellIndex], c.Value)))));
+                        parameters.AddRange(examples.TableBody.Select(tr => new TestCaseDataRow(tr.Cells.Select((c, cellIndex) => new TestCaseDataRowValue(tableHeader[cellIndex], c.Value)))));
                     }
 
                     testCaseParameterValues = parameters.ToArray();
@@ -117,7 +117,7 @@ namespace BelroDor.Integration.Jira
         /// Inverse of ParseSteps: a step's prefix is written back as a "#prefix" comment line above
         /// it, so a round trip keeps it.
         /// </summary>
-        public string GetGherkinText(TestStepData[] steps, TestCaseParameters[] testCaseParameters)
+        public string GetGherkinText(TestStepData[] steps, TestCaseDataRow[] testCaseParameters)
         {
             var testCaseText = string.Join("\n", steps.SelectMany(v => v.GetSteps()).Select(s =>
             {

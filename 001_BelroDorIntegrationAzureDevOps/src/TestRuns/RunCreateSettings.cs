@@ -3,6 +3,8 @@ using BelroDor.Configuration;
 using BelroDor.Integration.AzureDevOps.Tasks.PublishTestResults;
 using BelroDor.PublishTestResults;
 using BelroDor.Tasks.PublishTestResults;
+using BuildPipelineReferenceConfiguration = BelroDor.Integration.AzureDevOps.Tasks.PublishTestResults.BuildPipelineReferenceConfiguration;
+using ReleasePipelineReferenceConfiguration = BelroDor.Integration.AzureDevOps.Tasks.PublishTestResults.ReleasePipelineReferenceConfiguration;
 
 namespace BelroDor.Integration.AzureDevOps.TestRuns
 {

@@ -141,7 +141,7 @@ public class BulletListAdfTextStepParser
     /// Returns null, not an empty array, when there is no field value, no table, or no rows. Only
     /// the first table in the document is read.
     /// </summary>
-    public static TestCaseParameters[] ParseTestCaseParameters(AdfText customStepsFieldsValue)
+    public static TestCaseDataRow[] ParseTestCaseParameters(AdfText customStepsFieldsValue)
     {
         if (customStepsFieldsValue == null)
             return null;
@@ -155,7 +155,7 @@ public class BulletListAdfTextStepParser
         if (!rows.Any())
             return null;
 
-        List<TestCaseParameters> paramValues = new List<TestCaseParameters>();
+        List<TestCaseDataRow> paramValues = new List<TestCaseDataRow>();
 
         AdfBlockNode headerRow = rows.First();
         // The first row supplies the parameter names. Later rows are matched to them by position,
@@ -165,8 +165,8 @@ public class BulletListAdfTextStepParser
 
         foreach (AdfBlockNode row in rows.Skip(1))
         {
-            paramValues.Add(new TestCaseParameters(row.Content.Select((c, i) => 
-                new TestCaseParameterData(columns[i], c.ToString().Trim())).ToArray()));
+            paramValues.Add(new TestCaseDataRow(row.Content.Select((c, i) => 
+                new TestCaseDataRowValue(columns[i], c.ToString().Trim())).ToArray()));
         }
 
         return paramValues.ToArray();
@@ -182,7 +182,7 @@ public class BulletListAdfTextStepParser
     /// Writes the action and the expected result of a step as separate list items. So a step that
     /// has both becomes two items, and reading it back gives two action-only steps.
     /// </summary>
-    public static AdfText FormatStepsAndParameters(TestStepData[] steps, TestCaseParameters[] paramValues)
+    public static AdfText FormatStepsAndParameters(TestStepData[] steps, TestCaseDataRow[] paramValues)
     {
         var adfStepList = new AdfBlockNode()
         {
@@ -234,7 +234,7 @@ public class BulletListAdfTextStepParser
                 }
             };
 
-            foreach (TestCaseParameters dataRow in paramValues)
+            foreach (TestCaseDataRow dataRow in paramValues)
             {
                 adfTable.Content.Add(new AdfBlockNode()
                 {

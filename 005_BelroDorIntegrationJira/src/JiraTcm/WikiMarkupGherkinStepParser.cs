@@ -3,9 +3,8 @@ using System;
 using System.Text;
 using System.Text.RegularExpressions;
 using BelroDor.Analyzing;
-using BelroDor.Configuration.CustomizationsConfiguration;
+using static BelroDor.Configuration.CustomizationsConfiguration;
 using BelroDor.Gherkin;
-using BelroDor.Gherkin.TestRunFormatters;
 using BelroDor.Integration.TestCaseManagement;
 using BelroDor.Parsing;
 using BelroDor.Synchronization;
@@ -31,7 +30,7 @@ namespace BelroDor.Integration.Jira.JiraTcm
         /// Wiki markup is stripped before the base Gherkin parsing so formatting does not end up in
         /// step text.
         /// </summary>
-        public override TestStepData[] ParseSteps(string gherkinText, out TestCaseParameters[] testCaseParameterValues)
+        public override TestStepData[] ParseSteps(string gherkinText, out TestCaseDataRow[] testCaseParameterValues)
         {
             string plainText = ToPlainText(gherkinText);
 

@@ -13,6 +13,6 @@ namespace BelroDor.Integration.Jira.Tasks
         /// <summary>
         /// Returns null because ShouldSynchronizeRemoteScope is always false.
         /// </summary>
-        public IBelroDorTask CreateLoadScopeTask(SynchronizationContext context) { return null; }
+        public IBelroDorTask CreateLoadScopeTask(CommandContext context) { return null; }
     }
 }

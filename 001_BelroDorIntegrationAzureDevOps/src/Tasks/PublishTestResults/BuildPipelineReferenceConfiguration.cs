@@ -30,12 +30,12 @@ namespace BelroDor.Integration.AzureDevOps.Tasks.PublishTestResults
             // whitespace-only values are let through as unset.
             if (BuildId == null && BuildNumber == null && !string.IsNullOrWhiteSpace(BuildPlatform))
             {
-                throw new BelroDorConfigurationException(ConfigErrorCode.BuildNumberIdMissingWhenBuildPlatformSpecified, "The setting 'buildPlatform' can only be specified if a build number or ID is specified.");
+                throw new BelroDorConfigurationException(ConfigErrorCode.BuildPlatformWithoutBuildId, "The setting 'buildPlatform' can only be specified if a build number or ID is specified.");
             }
 
             if (BuildId == null && BuildNumber == null && !string.IsNullOrWhiteSpace(BuildFlavor))
             {
-                throw new BelroDorConfigurationException(ConfigErrorCode.BuildNumberIdMissingWhenBuildFlavorSpecified, "The setting 'buildFlavor' can only be specified if a build number or ID is specified.");
+                throw new BelroDorConfigurationException(ConfigErrorCode.BuildFlavorWithoutBuildId, "The setting 'buildFlavor' can only be specified if a build number or ID is specified.");
             }
         }
 

@@ -19,7 +19,7 @@ namespace BelroDor.Integration.Jira.Tasks.PublishTestResults
             _taskPlaceholder = preparePublishTestResultsPlaceholder;
         }
 
-        public override TaskResult Perform(Synchronization.SynchronizationContext context)
+        public override TaskResult Perform(Synchronization.CommandContext context)
         {
             try
             {
