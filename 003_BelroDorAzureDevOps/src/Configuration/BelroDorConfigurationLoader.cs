@@ -197,5 +197,13 @@ namespace BelroDor.AzureDevOps.Configuration
                 throw new BelroDorConfigurationException($"Unable to access directory '{fullPath}'. Please make sure you specify a path for an existing directory for the '{label}' setting.");
             }
         }
+
+        /// <summary>
+        /// Turns both '/' and '\' into the separator of the running platform; null stays null.
+        /// </summary>
+        internal static string? NormalizeDirectorySeparators(string? path)
+        {
+            return path?.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
+        }
     }
 }

@@ -19,6 +19,7 @@ namespace BelroDor.AzureDevOps.Configuration
         public List<LinkConfiguration> Links { get; set; } = new List<LinkConfiguration>();
 
         public FormatConfiguration Format { get; set; } = new FormatConfiguration();
+        public AttachmentsConfiguration Attachments { get; set; } = new AttachmentsConfiguration();
 
         /// <summary>
         /// Deserialization can set child sections to null; this puts back empty defaults so later
@@ -33,6 +34,7 @@ namespace BelroDor.AzureDevOps.Configuration
             IterationPath ??= new PathConfiguration();
             Links ??= new List<LinkConfiguration>();
             Format ??= new FormatConfiguration();
+            Attachments ??= new AttachmentsConfiguration();
         }
 
         public void CheckConfiguration()
@@ -50,6 +52,7 @@ namespace BelroDor.AzureDevOps.Configuration
             this.IterationPath.CheckConfiguration();
             this.Links.ForEach(l => l.CheckConfiguration());
             this.Format.CheckConfiguration();
+            this.Attachments.CheckConfiguration();
         }
 
         /// <summary>

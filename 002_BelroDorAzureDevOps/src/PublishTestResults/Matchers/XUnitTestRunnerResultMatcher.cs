@@ -3,6 +3,7 @@ using BelroDor.AzureDevOps.Gherkin;
 using BelroDor.AzureDevOps.Parsing;
 using BelroDor.AzureDevOps.SpecFlow;
 using BelroDor.AzureDevOps.Tracing;
+using TechTalk.SpecFlow.Tracing;
 using System;
 using System.Collections.Generic;
 using System.Linq;
