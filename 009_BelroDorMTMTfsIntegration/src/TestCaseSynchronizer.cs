@@ -531,9 +531,29 @@ namespace BelroDor.MTM.TfsIntegration
 
             testCaseSourceData.TestSteps.AddRange(testSteps
                 .SelectMany(ts => TestCaseParser.ParseStep(ts, keywordParser))
-                .Where(s => s != null));
+                .Where(s => s != null)
+                .Select(s => ParseStepPrefix(s, keywordParser)));
 
             return testCaseSourceData;
+        }
+
+        /// <summary>
+        /// Background steps are stored with the Background keyword as a prefix ("Background: Given
+        /// ..."), which is no step keyword: the prefix is taken off, so they read back as written.
+        /// </summary>
+        private static TestStepSourceData ParseStepPrefix(TestStepSourceData step, IKeywordParser keywordParser)
+        {
+            var separatorIndex = step.Text.IndexOf(": ", StringComparison.Ordinal);
+            if (step.Keyword != null || separatorIndex < 0)
+                return step;
+            var keyword = keywordParser.ParseStepKeyword(step.Text.Substring(separatorIndex + 2), out var text);
+            if (keyword == null)
+                return step;
+            step.Prefix = step.Text.Substring(0, separatorIndex + 2);
+            step.Keyword = keyword;
+            step.Text = text;
+            step.IsValid = true;
+            return step;
         }
 
         public TestCaseChangeInfo GetLastChangeInfo()

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using System;
 using System.IO;
 using System.Linq;
@@ -38,6 +39,21 @@ namespace BelroDor.MTM.Tests
             Assert.Contains("Scenario: Divide ten by two", run.ReadFeature("Divide.feature"));
             // The step's table comes back with its header row.
             Assert.Matches(@"\|\s*result\s*\|\s+\|\s*5\s*\|", run.ReadFeature("Divide.feature"));
+        }
+
+        [Fact]
+        public void A_server_change_flows_back_without_copying_the_background_into_the_scenario()
+        {
+            using var run = new ProgramRun();
+            Assert.Equal(0, run.Run(Push));
+            BehindLicenceCheck.ChangeOnServer(BehindLicenceCheck.TestCaseId(run, "Add.feature"), "System.Title", "Scenario: Add two big numbers");
+
+            using var sync = new BehindLicenceCheck(run);
+            sync.SynchronizeFeatureFile(sync.BddProject.FeatureFiles.First());
+
+            var feature = run.ReadFeature("Add.feature");
+            Assert.Contains("Scenario: Add two big numbers", feature);
+            Assert.Single(Regex.Matches(feature, "a calculator"));
         }
 
         [Fact]

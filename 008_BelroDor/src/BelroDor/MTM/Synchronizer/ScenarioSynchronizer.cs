@@ -127,6 +127,8 @@ namespace BelroDor.MTM.Synchronizer
                     // be left untouched when only the other differs.
                     if (!remoteTestCaseSource.EqualsWithoutParamValues(localTestCaseSource))
                     {
+                        // Prefixed (background) steps stand in the feature's background, not in the scenario.
+                        remoteTestCaseSource.TestSteps.RemoveAll(step => step.Prefix != null);
                         updater.ReplaceScenarioWithoutExamples(scenaroiDefinitionContext.ScenarioDefinition,
                                     string.Format("@{0}{1}", settings.TestCaseTagPrefix, testCaseSynchronizer.Id) + Environment.NewLine +
                             remoteTestCaseSource.GetScenarioText(includeExamples: false));
