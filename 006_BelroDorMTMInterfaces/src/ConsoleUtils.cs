@@ -52,8 +52,9 @@ namespace BelroDor.MTM.Interfaces
         /// </summary>
         public static Exception FlattenAggregateException(this Exception exception)
         {
-            if (exception is AggregateException aggregateException && aggregateException.Flatten().InnerExceptions.Count == 1)
-                return aggregateException.Flatten().InnerExceptions[0];
+            if (exception is AggregateException aggregateException && aggregateException.Flatten().InnerExceptions is var innerExceptions
+                                                                   && innerExceptions.Count == 1)
+                return innerExceptions[0];
             return exception;
         }
 
