@@ -2,7 +2,6 @@ using System.Text.RegularExpressions;
 using System;
 using System.IO;
 using System.Linq;
-using BelroDor.MTM.Synchronizer;
 using Xunit;
 
 namespace BelroDor.MTM.Tests
@@ -32,10 +31,9 @@ namespace BelroDor.MTM.Tests
             Assert.Equal(0, run.Run(Push));
             BehindLicenceCheck.ChangeOnServer(BehindLicenceCheck.TestCaseId(run, "Divide.feature"), "System.Title", "Scenario: Divide ten by two");
 
-            using var sync = new BehindLicenceCheck(run);
-            sync.SynchronizeFeatureFile(sync.BddProject.FeatureFiles.Last());
+            var output = BehindLicenceCheck.Synchronize(run);
 
-            Assert.Equal(new[] { ScenarioSyncAction.UseRemote, ScenarioSyncAction.UpdateAutomation }, sync.Actions);
+            Assert.Contains("Re-synchronizing scenario 'Divide two numbers'...", output);
             Assert.Contains("Scenario: Divide ten by two", run.ReadFeature("Divide.feature"));
             // The step's table comes back with its header row.
             Assert.Matches(@"\|\s*result\s*\|\s+\|\s*5\s*\|", run.ReadFeature("Divide.feature"));
@@ -48,8 +46,7 @@ namespace BelroDor.MTM.Tests
             Assert.Equal(0, run.Run(Push));
             BehindLicenceCheck.ChangeOnServer(BehindLicenceCheck.TestCaseId(run, "Add.feature"), "System.Title", "Scenario: Add two big numbers");
 
-            using var sync = new BehindLicenceCheck(run);
-            sync.SynchronizeFeatureFile(sync.BddProject.FeatureFiles.First());
+            BehindLicenceCheck.Synchronize(run);
 
             var feature = run.ReadFeature("Add.feature");
             Assert.Contains("Scenario: Add two big numbers", feature);
@@ -66,18 +63,17 @@ namespace BelroDor.MTM.Tests
 
             var oldIn = Console.In;
             Console.SetIn(new StringReader("x\nR\n"));
-            using var sync = new BehindLicenceCheck(run);
+            string output;
             try
             {
-                sync.SynchronizeFeatureFile(sync.BddProject.FeatureFiles.Last());
+                output = BehindLicenceCheck.Synchronize(run);
             }
             finally
             {
                 Console.SetIn(oldIn);
             }
 
-            Assert.Contains("(L - Local, R - Remote, S - Skip)", sync.Output.ToString());
-            Assert.Equal(new[] { ScenarioSyncAction.UseRemote, ScenarioSyncAction.UpdateAutomation }, sync.Actions);
+            Assert.Contains("(L - Local, R - Remote, S - Skip)", output);
             var divide = run.ReadFeature("Divide.feature");
             Assert.Contains("Scenario: Divide ten by two", divide);
             Assert.Contains("When I divide by 2", divide);

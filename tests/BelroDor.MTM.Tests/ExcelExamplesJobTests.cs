@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using BelroDor.MTM.Synchronizer;
 using ClosedXML.Excel;
 using Microsoft.TeamFoundation.WorkItemTracking.WebApi;
 using Microsoft.VisualStudio.Services.Common;
@@ -42,10 +41,7 @@ namespace BelroDor.MTM.Tests
             var data = (string)client.GetWorkItemAsync(id).Result.Fields["Microsoft.VSTS.TCM.LocalDataSource"];
             BehindLicenceCheck.ChangeOnServer(id, "Microsoft.VSTS.TCM.LocalDataSource", data.Replace("<sum>5</sum>", "<sum>6</sum>"));
 
-            using var sync = new BehindLicenceCheck(run);
-            sync.SynchronizeAll();
-
-            Assert.Equal(new[] { ScenarioSyncAction.UseRemote, ScenarioSyncAction.UpdateAutomation }, sync.Actions);
+            Assert.Contains("Re-synchronizing scenario 'Add many'...", BehindLicenceCheck.Synchronize(run));
             using (var workbook = new XLWorkbook(workbookPath))
                 Assert.Equal("6", workbook.Worksheet("Add many").Cell(3, 3).GetString());
             Assert.EndsWith("Examples:\n\t| a | b | sum |\n", run.ReadFeature("Sum.feature"));

@@ -34,12 +34,11 @@ namespace BelroDor.MTM.Tests
             }, "Calc", "Test Case").Result;
             new TestManagementHttpClient(new Uri(ProgramRun.ProjectUrl), credentials).AddTestCasesToSuiteAsync("Calc", 1, 2, testCase.Id.ToString()).Wait();
 
-            using var sync = new BehindLicenceCheck(run, s =>
+            BehindLicenceCheck.Synchronize(run, s =>
             {
                 s.TestSuite = "#2";
                 s.TestSuiteRemainingTestCasesSinchronization = new CreateSceanriosFromRemainingTestCasesSinchronization();
             });
-            sync.SynchronizeAll();
 
             var feature = File.ReadAllText(Path.Combine(run.Folder, testCase.Id + ".feature"));
             Assert.Contains("@tc:" + testCase.Id, feature);
