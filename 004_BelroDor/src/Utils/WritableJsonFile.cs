@@ -5,6 +5,7 @@ using System.Text.Encodings.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using BelroDor.IO;
+using BelroDor.AzureDevOps.Utils;
 
 namespace BelroDor.Utils
 {
