@@ -170,7 +170,7 @@ namespace BelroDor.Integration.AzureDevOps
             {
                 return;
             }
-            foreach (var removedRelation in removedRelations)
+            foreach (var removedRelation in removedRelations.OrderByDescending(r => r.RelationIndex))
             {
                 patchDocument.Add(new JsonPatchOperation
                 {
