@@ -72,12 +72,12 @@ namespace BelroDor.Integration.AzureDevOps.RestApi
         }
 
         /// <summary>
-        /// The file name is accepted but not passed on, so the uploaded attachment is not given
+        /// The file's name, without its folder, is passed on, so the uploaded attachment is given
         /// this name by this call.
         /// </summary>
         public AttachmentReference CreateAttachment(Stream uploadStream, string fileName, string teamProject, string areaPath = null)
         {
-            return _workItemTrackingHttpClient.CreateAttachmentAsync(uploadStream, teamProject, areaPath: areaPath).Result;
+            return _workItemTrackingHttpClient.CreateAttachmentAsync(uploadStream, teamProject, fileName: System.IO.Path.GetFileName(fileName), areaPath: areaPath).Result;
         }
 
         public List<WorkItemField2> GetWorkItemFields(string teamProject)
