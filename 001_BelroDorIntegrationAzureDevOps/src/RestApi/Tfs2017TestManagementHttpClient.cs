@@ -137,9 +137,9 @@ namespace BelroDor.Integration.AzureDevOps.RestApi
                 var existingTestResults = _testManagementHttpClient.GetTestResultsAsync(teamProjectName, testRunId).Result;
                 foreach (var testCaseResult in testCaseResultsWithTestPoint)
                 {
-                    // Matched by test case ID, so if several results share a test case, each gets
-                    // the first match's result ID.
-                    var existingResult = existingTestResults.FirstOrDefault(r => r.TestCase.Id.Equals(testCaseResult.TestCase.Id));
+                    // Matched by test case ID and test point ID, so results that share a test case
+                    // but have different test points each get their own result ID.
+                    var existingResult = existingTestResults.FirstOrDefault(r => r.TestCase.Id.Equals(testCaseResult.TestCase.Id) && r.TestPoint != null && string.Equals(r.TestPoint.Id, testCaseResult.TestPoint.Id));
                     if (existingResult == null)
                     {
                         throw new InvalidOperationException(string.Format("Could not find test result for test point {0} in test run {1}", testCaseResult.TestPoint.Id, testRunId));
