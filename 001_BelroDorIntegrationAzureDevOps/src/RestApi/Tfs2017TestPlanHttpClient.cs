@@ -37,7 +37,7 @@ namespace BelroDor.Integration.AzureDevOps.RestApi
             // A requirement ID of 0 means the suite is not requirement-based, so no requirement
             // list is sent.
             int[] requirementIds = testSuite.RequirementId == 0 ? null : new int[] { testSuite.RequirementId };
-            var suiteCreateParams = new SuiteCreateModel(testSuite.SuiteType.ToString(), testSuite.Name, "", requirementIds);
+            var suiteCreateParams = new SuiteCreateModel(testSuite.SuiteType.ToString(), testSuite.Name, testSuite.QueryString ?? "", requirementIds);
             // ParentSuite must be set, otherwise this throws NullReferenceException.
             var createdSuites = _testManagementHttpClient.CreateTestSuiteAsync(suiteCreateParams, teamProjectName, testPlanId, testSuite.ParentSuite.Id).Result;
             // Returns only the first suite created, or null when the server returns none.
