@@ -104,7 +104,7 @@ namespace BelroDor.Integration.AzureDevOps.Tasks.ReLink
                 var sourceTestPlan = _testPlanHttpClient.GetPlanById(Settings.RemoteProjectName, sourceTestPlanId.GetExistingNumericId());
 
                 var destinationTestPlanId = TestPlanIdentifier.CreateExisting(cloneInformation.destinationTestPlan.Id);
-                var destinationTestPlan = _testPlanHttpClient.GetPlanById(Settings.RemoteProjectName, destinationTestPlanId.GetExistingNumericId());
+                var destinationTestPlan = _testPlanHttpClient.GetPlanById(cloneInformation.destinationTestPlan.Project.Name, destinationTestPlanId.GetExistingNumericId());
 
                 // Duplicate suite ids are removed before the ids are used as dictionary keys,
                 // because Dictionary.Add throws on a repeated key. A null list becomes empty,
