@@ -21,6 +21,13 @@ namespace BelroDor.Integration.AzureDevOps.Tasks.RemoteScopes
         private IManagedWorkItemSynchronizerManager _synchronizerManager;
         private AdoQueryManager _queryManager;
 
+        public AdoLoadManagedQueryScopeTask(BelroDorSettings settings, IManagedWorkItemSynchronizerManager synchronizerManager, AdoQueryManager queryManager)
+        {
+            _settings = settings;
+            _synchronizerManager = synchronizerManager;
+            _queryManager = queryManager;
+        }
+
         public override TaskResult Perform(CommandContext context)
         {
             context.Tracer.TraceTaskStartMessage(this, "Loading Azure DevOps managed query remote scope...");
