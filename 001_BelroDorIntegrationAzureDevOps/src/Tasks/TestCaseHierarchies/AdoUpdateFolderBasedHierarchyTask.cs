@@ -64,7 +64,7 @@ namespace BelroDor.Integration.AzureDevOps.Tasks.TestCaseHierarchies
                     {
                         path = path.Substring(skippedRootFolder.Length);
                     }
-                    else if (path.Equals(skippedRootFolder.TrimEnd('/')))
+                    else if (path.Equals(skippedRootFolder.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
                     {
                         path = "/";
                     }
