@@ -37,7 +37,7 @@ namespace BelroDor.Integration.AzureDevOps.TestRuns
                 case TestOutcome.FlakyInconclusive:
                     return AdoTestOutcome.Passed;
                 case TestOutcome.NotApplicable:
-                    return AdoTestOutcome.None;
+                    return AdoTestOutcome.NotApplicable;
                 case TestOutcome.PrioritySkipped:
                     return AdoTestOutcome.InProgress;
                 case TestOutcome.OptionalPending:
