@@ -115,13 +115,13 @@ namespace BelroDor.AzureDevOps.Projects
         }
 
         /// <summary>
-        /// SingleOrDefault throws when the property appears more than once anywhere in the file,
-        /// e.g. in two conditional PropertyGroups. A missing property gives null.
+        /// When the property appears more than once anywhere in the file, e.g. in two conditional
+        /// PropertyGroups, the first occurrence is used. A missing property gives null.
         /// </summary>
         private string GetMsBuildProperty(XDocument xDocument, bool newProjectSystem, string propertyName)
         {
             var descendants = xDocument.Descendants(GetNameWithNamespace(propertyName, newProjectSystem));
-            var singleProp = descendants.SingleOrDefault();
+            var singleProp = descendants.FirstOrDefault();
             var value = singleProp?.Value;
             return value;
         }
