@@ -75,8 +75,12 @@ namespace BelroDor.AzureDevOps.Projects
         /// </summary>
         protected string MakeRelative(string featureFilePath, string rootFolder)
         {
-            if (featureFilePath.StartsWith(rootFolder))
-                return featureFilePath.Substring(rootFolder.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            var root = rootFolder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            if (featureFilePath.StartsWith(root) &&
+                (featureFilePath.Length == root.Length ||
+                 featureFilePath[root.Length] == Path.DirectorySeparatorChar ||
+                 featureFilePath[root.Length] == Path.AltDirectorySeparatorChar))
+                return featureFilePath.Substring(root.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
             return featureFilePath;
         }
