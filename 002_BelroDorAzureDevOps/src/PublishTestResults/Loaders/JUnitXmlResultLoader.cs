@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
@@ -142,9 +143,8 @@ namespace BelroDor.AzureDevOps.PublishTestResults.Loaders
         protected TimeSpan? GetDuration(string testCaseTime)
         {
             // The time is in seconds and may be fractional: "1.5" gives 1500 ms. The parse uses
-            // the current culture, so a decimal point can be read differently under a
-            // comma-decimal locale.
-            if (string.IsNullOrEmpty(testCaseTime) || !double.TryParse(testCaseTime, out var secondsDuration)) return null;
+            // the invariant culture, so the decimal point is read the same under every locale.
+            if (string.IsNullOrEmpty(testCaseTime) || !double.TryParse(testCaseTime, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var secondsDuration)) return null;
             return TimeSpan.FromSeconds(secondsDuration);
         }
 
