@@ -67,10 +67,11 @@ namespace BelroDor.AzureDevOps.PublishTestResults.Loaders
 
         private TestOutcome GetOutcomeFromSteps(List<TestRunTestStepResult> testResultStepResults, IBelroDorTracer tracer)
         {
-            // The last step that was not NotExecuted decides the outcome: steps Passed, Failed,
-            // NotExecuted give Failed; if every step is NotExecuted, Unknown is returned with a
+            // Any failed step makes the outcome Failed; otherwise the last step that was not
+            // NotExecuted decides it; if every step is NotExecuted, Unknown is returned with a
             // warning.
-            var outcome = testResultStepResults?.LastOrDefault(r => r.Outcome != TestOutcome.NotExecuted)?.Outcome;
+            var outcome = testResultStepResults?.FirstOrDefault(r => r.Outcome == TestOutcome.Failed)?.Outcome
+                ?? testResultStepResults?.LastOrDefault(r => r.Outcome != TestOutcome.NotExecuted)?.Outcome;
             if (outcome.HasValue) return outcome.Value;
             tracer?.TraceWarning("Not specified test result, will be treated as 'NotExecuted'", null);
             return TestOutcome.Unknown;
