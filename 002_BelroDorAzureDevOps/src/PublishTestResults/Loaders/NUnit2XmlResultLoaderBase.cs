@@ -146,6 +146,7 @@ namespace BelroDor.AzureDevOps.PublishTestResults.Loaders
             {
                 case "success":
                     return TestOutcome.Passed;
+                case "failure":
                 case "error":
                     return TestOutcome.Failed;
                 case "ignored":
