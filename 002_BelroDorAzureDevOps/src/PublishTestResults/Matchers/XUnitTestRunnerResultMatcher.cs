@@ -161,6 +161,8 @@ namespace BelroDor.AzureDevOps.PublishTestResults.Matchers
                     var arrayEnd = GetNextIndexOf(text, index + 1, ']');
                     startIndex = arrayEnd >= 0 ? arrayEnd + 1 : index + 1;
                 }
+                else
+                    startIndex = index + 1;
             } while (startIndex < text.Length);
 
             return -1;
@@ -205,6 +207,8 @@ namespace BelroDor.AzureDevOps.PublishTestResults.Matchers
         /// </summary>
         private string RemoveEscaping(string text)
         {
+            if (text == null)
+                return null;
             int startIndex = 0;
             var indexOf = text.IndexOf('\\', startIndex);
             while (indexOf >= 0)
