@@ -60,8 +60,7 @@ namespace BelroDor.AzureDevOps.Utils.Code
             public bool HasOverlappingRemoveWith(Change other)
             {
                 return HasRemove && other.HasRemove &&
-                    ((other.SourceCodeIndex >= SourceCodeIndex && other.SourceCodeIndex <= RemoveEnd) ||
-                     (other.RemoveEnd >= SourceCodeIndex && other.RemoveEnd <= RemoveEnd));
+                    other.SourceCodeIndex <= RemoveEnd && other.RemoveEnd >= SourceCodeIndex;
             }
         }
 
