@@ -108,7 +108,7 @@ namespace BelroDor.AzureDevOps.Configuration
             string folder = Path.GetDirectoryName(configFilePath);
             if (folder != null)
             {
-                var dir = new DirectoryInfo(folder);
+                var dir = new DirectoryInfo(folder.Length == 0 ? Directory.GetCurrentDirectory() : folder);
                 dir = dir.Parent;
                 while (dir != null)
                 {
