@@ -57,9 +57,9 @@ namespace BelroDor.AzureDevOps.SpecFlow
         {
             if (specFlowPackages.Length > 0)
             {
-                // After a plain string sort, the last entry is taken as the most recent, and its
+                // After sorting by version number, the last entry is taken as the most recent, and its
                 // "tools" subfolder is returned.
-                Array.Sort(specFlowPackages);
+                specFlowPackages = specFlowPackages.OrderBy(p => GetPackageVersion(p)).ThenBy(p => p).ToArray();
                 tracer.LogVerbose($"Detected SpecFlow packages: {string.Join(", ", specFlowPackages)}");
                 string specflowGeneratorFolder = Path.Combine(specFlowPackages.Last(), "tools");
                 return specflowGeneratorFolder;
@@ -69,6 +69,15 @@ namespace BelroDor.AzureDevOps.SpecFlow
                 tracer.LogVerbose($"No suitable SpecFlow package found at '{packagesFolder}'");
                 return null;
             }
+        }
+
+        private static Version GetPackageVersion(string packageFolder)
+        {
+            var match = Regex.Match(Path.GetFileName(packageFolder), @"(\d+)\.(\d+)\.(\d+)");
+            if (!match.Success)
+                return new Version(0, 0, 0);
+            return new Version(int.Parse(match.Groups[1].Value), int.Parse(match.Groups[2].Value),
+                int.Parse(match.Groups[3].Value));
         }
 
         private static string[] FindLocalSpecFlowPackages(string packagesFolder)
