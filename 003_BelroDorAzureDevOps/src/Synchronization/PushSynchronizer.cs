@@ -323,9 +323,9 @@ namespace BelroDor.AzureDevOps.Synchronization
 
                     // A link tag without a label, or whose label differs from the current title,
                     // gets an update queued for the scenario file. A null title from a failed
-                    // lookup also differs and is queued.
-                    if (structuredSourceTag.ArtifactLabel == null ||
-                        !ArtifactLabelComparer.Instance.Equals(structuredSourceTag.ArtifactLabel, title))
+                    // lookup queues nothing.
+                    if (title != null && (structuredSourceTag.ArtifactLabel == null ||
+                        !ArtifactLabelComparer.Instance.Equals(structuredSourceTag.ArtifactLabel, title)))
                     {
                         // Updates to scenario files are queued, not applied, so file writes happen
                         // only after the caller processes the queue.
