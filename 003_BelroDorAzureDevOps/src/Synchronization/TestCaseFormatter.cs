@@ -214,7 +214,7 @@ public class TestCaseFormatter
                 AppendEscapedText(textPart.LiteralText, result);
             }
 
-            isAtLineStart = false;
+            isAtLineStart = !textPart.IsParameter;
         }
     }
 
