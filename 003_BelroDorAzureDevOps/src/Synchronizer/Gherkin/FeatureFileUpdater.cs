@@ -332,7 +332,7 @@ namespace BelroDor.AzureDevOps.Synchronizer.Gherkin
 
             if (lastStep.Argument is DocString docString)
             {
-                return docString.Location.Line + docString.Content.Count(c => c == '\n') + 3;
+                return docString.Location.Line + (string.IsNullOrEmpty(docString.Content) ? 1 : docString.Content.Count(c => c == '\n') + 2);
                 // content + """ lines (+ places when there is an empty line at the end)
             }
 
