@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
@@ -104,9 +105,9 @@ namespace BelroDor.AzureDevOps.Synchronizer.PublishTestResults.Loaders
         {
             if (string.IsNullOrEmpty(duration))
                 return null;
-            // Parses with the current culture, so a decimal comma or point depends on the machine
+            // Parses with the invariant culture, so a decimal point is expected whatever the machine
             // settings.
-            if (!double.TryParse(duration, out double seconds))
+            if (!double.TryParse(duration, NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds))
                 return null;
             return TimeSpan.FromSeconds(seconds);
         }
