@@ -26,7 +26,7 @@ namespace BelroDor.AzureDevOps.Synchronizer.PublishTestResults
         {
             //SpecRun summarizes individual example results in the outline name. 
             //Example: exampleName, 1_passed_2_failed, Feature (target: .NET 4.5 Integration)
-            var outlineTestNameRe = new Regex("^" + Regex.Escape(scenarioName) + @", .+(?<fullName> in " + Regex.Escape(featureName) + @"( \(target:.*\))?)?$");
+            var outlineTestNameRe = new Regex("^" + Regex.Escape(scenarioName) + @", .+?(?<fullName> in " + Regex.Escape(featureName) + @"( \(target:.*\))?)?$");
 
             return new MatchResultSelector($"outlineTestNameRe: {outlineTestNameRe}",
                 GetSelectorLambda(featureName, outlineTestNameRe));
