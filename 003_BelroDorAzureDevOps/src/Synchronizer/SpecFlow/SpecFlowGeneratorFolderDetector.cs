@@ -48,7 +48,7 @@ namespace BelroDor.AzureDevOps.Synchronizer.SpecFlow
         }
 
         /// <summary>
-        /// Returns the "tools" subfolder of the last path after an ordinal sort, or null when
+        /// Returns the "tools" subfolder of the last path after a version sort, or null when
         /// nothing matched.
         /// </summary>
         private static string ChooseMostRecentPackage(BelroDorTracer tracer, string[] specFlowPackages, string packagesFolder)
@@ -59,11 +59,18 @@ namespace BelroDor.AzureDevOps.Synchronizer.SpecFlow
                 return null;
             }
             
-            // This is a string sort, so "SpecFlow.2.10.0" sorts before "SpecFlow.2.9.0" and is not
-            // necessarily the highest version.
-            Array.Sort(specFlowPackages);
+            // Sorted by the numeric version in the folder name, so "SpecFlow.2.10.0" sorts after
+            // "SpecFlow.2.9.0"; equal versions fall back to a string sort.
+            specFlowPackages = specFlowPackages.OrderBy(GetPackageVersion).ThenBy(p => p, StringComparer.Ordinal).ToArray();
             tracer.LogDebug("Detected SpecFlow packages: " + string.Join(", ", specFlowPackages));
             return Path.Combine(specFlowPackages.Last(), "tools");
+        }
+
+        private static Version GetPackageVersion(string packageFolder)
+        {
+            var match = Regex.Match(Path.GetFileName(packageFolder), @"\d+\.\d+\.\d+");
+            Version version;
+            return match.Success && Version.TryParse(match.Value, out version) ? version : new Version(0, 0);
         }
 
         private static string[] FindLocalSpecFlowPackages(string packagesFolder)
