@@ -68,6 +68,7 @@ namespace BelroDor.AzureDevOps.Synchronizer.Tasks
                     if (String.IsNullOrWhiteSpace(_configuration.PublishTestResults.TestResult.FilePath))
                         throw new BelroDorConfigurationException(
                             "If not specified the '--testResultFile' command line argument, 'filePath' must be specified in 'publishTestResults/testResult' configuration. Invoke 'BelroDor4AzureDevOps help publish-test-results' to see the command line options.");
+                    ResolveRemoteConfiguration(context);
                     if (_configuration.Remote.TestSuite == null && _configuration.PublishTestResults.TestSuite == null && !_configuration.Customizations.MultiSuitePublishTestResults.Enabled)
                         throw new BelroDorConfigurationException(
                             "For publishing test results, 'testSuite' must be specified either in 'remote' or in 'publishTestResults' configuration. The test suite can also be specified using the '--testSuite' command line option.");
