@@ -71,7 +71,7 @@ namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration
                         chain.ChainPolicy.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.Online;
                         // One minute timeout for fetching revocation data online.
                         chain.ChainPolicy.UrlRetrievalTimeout = new TimeSpan (0, 1, 0);
-                        chain.ChainPolicy.VerificationFlags = System.Security.Cryptography.X509Certificates.X509VerificationFlags.AllFlags;
+                        chain.ChainPolicy.VerificationFlags = System.Security.Cryptography.X509Certificates.X509VerificationFlags.NoFlag;
                         // The cast assumes the certificate passed in is an X509Certificate2;
                         // otherwise it throws.
                         bool chainIsValid = chain.Build((System.Security.Cryptography.X509Certificates.X509Certificate2)certificate);
