@@ -81,9 +81,8 @@ namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration.Services
             //retrieve the ids of the created test results and update testCaseResults
             foreach (var testCaseResult in testCaseResults)
             {
-                // Results are matched by test case id; if two results share a test case, both get
-                // the id of the first created result.
-                var createdTestCaseResult = createdTestResults.FirstOrDefault(r => r.TestCase.Id.Equals(testCaseResult.TestCase.Id));
+                // Results are matched by test point id, so results sharing a test case stay distinct.
+                var createdTestCaseResult = createdTestResults.FirstOrDefault(r => r.TestPoint?.Id == testCaseResult.TestPoint.Id);
                 if (createdTestCaseResult == null)
                     throw new InvalidOperationException($"Could not find test result for test point {testCaseResult.TestPoint.Id} in test run {testRun.Id}");
                 testCaseResult.Id = createdTestCaseResult.Id;
