@@ -582,7 +582,8 @@ namespace BelroDor.MTM.TfsIntegration
             // result and the one before it becomes PreviousChange.
             for (int historyVersion = checkedHistoryVersion - 1; historyVersion >= 1; historyVersion--)
             {
-                var historyComment = testCaseRevisions.GetRevision(historyVersion).HistoryComment;
+                var revision = testCaseRevisions.GetRevision(historyVersion);
+                var historyComment = revision.HistoryComment;
                 if (historyComment == null)
                     continue;
                 var commentMatch = commentRegex.Match(historyComment);
@@ -592,7 +593,7 @@ namespace BelroDor.MTM.TfsIntegration
                 var hash = commentMatch.Groups["hash"].Value;
                 var changeInfo = new TestCaseChangeInfo
                 {
-                    LastChangedAt = TestCase.ChangedDate,
+                    LastChangedAt = revision.ChangedDate,
                     SourceHash = hash,
                     LastChangedByBelroDor = historyVersion == lastModifyingHistoryVersionBySyncTool - 1
                 };

@@ -8,6 +8,7 @@ namespace BelroDor.MTM.TfsIntegration.TypedWrappers
     public class TestCaseRevision {
         public int Revision { get; set; }
         public string HistoryComment { get; set; }
+        public DateTime ChangedDate { get; set; }
     }
 
     /// <summary>
@@ -54,7 +55,8 @@ namespace BelroDor.MTM.TfsIntegration.TypedWrappers
                 object value;
                 var workItem = new TestCaseRevision {
                     Revision = tfsWorkItem.Rev ?? 0,
-                    HistoryComment = tfsWorkItem.Fields.TryGetValue("System.History", out value) ? (string)value : null
+                    HistoryComment = tfsWorkItem.Fields.TryGetValue("System.History", out value) ? (string)value : null,
+                    ChangedDate = tfsWorkItem.Fields.TryGetValue(FieldIdentifiers.ChangedDate, out value) ? Convert.ToDateTime(value) : default(DateTime)
                 };
                 revisions[workItem.Revision - 1] = workItem;
             }
