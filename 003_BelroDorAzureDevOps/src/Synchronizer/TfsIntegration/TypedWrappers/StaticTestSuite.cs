@@ -100,7 +100,7 @@ namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration.TypedWrappers
             int[] itemsToAdd, itemsToRemove;
             // Only the difference from the loaded state is sent; nothing is called when membership
             // did not change.
-            if (_testCaseIds.CalculateDiff(out itemsToAdd, out itemsToRemove))
+            if (_testCaseIds != null && _testCaseIds.CalculateDiff(out itemsToAdd, out itemsToRemove))
             {
                 // Removals are sent before additions, so the two never overlap within one save.
                 if (itemsToRemove.Any())
