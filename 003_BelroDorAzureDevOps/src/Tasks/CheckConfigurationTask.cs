@@ -347,7 +347,7 @@ namespace BelroDor.AzureDevOps.Tasks
                 if (knownRemoteUrl.EndsWith("*"))
                 {
                     var knownRemoteUrlPrefix = knownRemoteUrl.Substring(0, knownRemoteUrl.Length - 1);
-                    if (_configuration.Remote.GetCombinedProjectUrl().StartsWith(knownRemoteUrlPrefix))
+                    if (_configuration.Remote.GetCombinedProjectUrl()?.StartsWith(knownRemoteUrlPrefix) == true)
                     {
                         matchingRemotes.Add(knownRemote);
                     }
