@@ -18,10 +18,9 @@ namespace BelroDor.AzureDevOps.Tasks
 
         private IFeatureFileGenerator CreateFeatureFileGenerator(SynchronizationContext context)
         {
-            // A project is marked as needing generation, yet it still gets the not-supported
-            // generator.
+            // A project that needs generation gets its generator created later, on demand.
             if (IsGeneratorNeeded(context))
-                return new NotSupportedFeatureFileGenerator(context.Tracer, context.SummaryAggregator);
+                return null;
 
             return new NullFeatureFileGenerator();
         }
