@@ -18,6 +18,9 @@ namespace BelroDor.AzureDevOps.Tasks.PublishTestResults
             // Skipped tests (priority 3)
             TestOutcome.NotRunnable, TestOutcome.Skipped, TestOutcome.Ignored, TestOutcome.Pending, TestOutcome.NotDynamicTest, TestOutcome.Inconclusive, 
 
+            // Passed tests (priority 4)
+            TestOutcome.Passed,
+
             // no result
             TestOutcome.None
         };
