@@ -314,12 +314,13 @@ namespace BelroDor.AzureDevOps.Tasks.ReLink
             try
             {
                 var suiteCloneInformation = _testPlanHttpClient.GetTestCaseCloneInformation(_settings.TeamProjectName, cloneOpId.GetExistingNumericId());
-                _tracer.LogDiag(DiagCategory, GetSuiteCloneInformationSummary(suiteCloneInformation));
 
                 // Either suite being null means the id is not a suite clone operation, and the
                 // plan-level lookup is used.
                 if (suiteCloneInformation.sourceTestSuite == null || suiteCloneInformation.destinationTestSuite == null)
                     return false;
+
+                _tracer.LogDiag(DiagCategory, GetSuiteCloneInformationSummary(suiteCloneInformation));
 
                 testSuiteClones.Add(new TestSuiteConfigReference(suiteCloneInformation.sourceTestSuite.Name, TestSuiteIdentifier.CreateExisting(suiteCloneInformation.sourceTestSuite.Id)),
                     new TestSuiteConfigReference(suiteCloneInformation.destinationTestSuite.Name, TestSuiteIdentifier.CreateExisting(suiteCloneInformation.destinationTestSuite.Id)));
@@ -364,9 +365,9 @@ namespace BelroDor.AzureDevOps.Tasks.ReLink
             info.AppendLine($"  Completion Date: {cloneInformation.cloneOperationResponse.completionDate}");
             info.AppendLine($"  Source Test Plan: #{cloneInformation.sourceTestPlan.Id} ({cloneInformation.sourceTestPlan.Name}), Project: {cloneInformation.sourceTestPlan.Project.Name}");
             info.AppendLine($"  Destination Test Plan: #{cloneInformation.destinationTestPlan.Id} ({cloneInformation.destinationTestPlan.Name}), Project: {cloneInformation.destinationTestPlan.Project.Name}");
-            // A null suiteIds is printed as empty because string.Join treats a null sequence of
-            // values as empty.
-            info.AppendLine("  Source Suite IDs: " + string.Join(", ", cloneInformation.sourceTestPlan.suiteIds));
+            // A null suiteIds is printed as empty because it is replaced by an empty sequence
+            // before string.Join.
+            info.AppendLine("  Source Suite IDs: " + string.Join(", ", cloneInformation.sourceTestPlan.suiteIds ?? Enumerable.Empty<int>()));
 
             return info.ToString().TrimEnd();
         }
