@@ -294,9 +294,9 @@ namespace BelroDor.AzureDevOps.TfsIntegration.Diff
 
         private TestCaseParameters[] NormalizeParamValues(TestCaseParameters[] paramValues)
         {
-            // paramValues must not be null here; Any() throws on null, unlike the null-tolerant
-            // Tags and AttachedFiles handling in Normalize.
-            if (!paramValues.Any())
+            // A null or empty paramValues is returned as is, like the null-tolerant Tags and
+            // AttachedFiles handling in Normalize.
+            if (paramValues == null || !paramValues.Any())
                 return paramValues;
 
             // Parameters are ordered by name within each set, while the order of the sets is kept,
