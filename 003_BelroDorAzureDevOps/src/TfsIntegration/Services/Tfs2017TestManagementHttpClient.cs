@@ -125,10 +125,10 @@ namespace BelroDor.AzureDevOps.TfsIntegration.Services
             var createdTestResults = _testManagementHttpClient.GetTestResultsAsync(teamProjectName, testRunId).Result;
             foreach (var testCaseResult in testCaseResults)
             {
-                var createdResult = createdTestResults.FirstOrDefault(r => r.TestCase.Id.Equals(testCaseResult.TestCase.Id));
+                var createdResult = createdTestResults.FirstOrDefault(r => testCaseResult.TestPoint.Id.Equals(r.TestPoint?.Id));
                 if (createdResult == null)
                 {
-                    // Every supplied result must have a server result with the same test case,
+                    // Every supplied result must have a server result with the same test point,
                     // otherwise this throws.
                     throw new InvalidOperationException($"Could not find test result for test point {testCaseResult.TestPoint.Id} in test run {testRunId}");
                 }
