@@ -115,6 +115,7 @@ namespace BelroDor.AzureDevOps.TfsIntegration
             // Every id starts as remaining again, so each must be claimed again before the next
             // save or it will be removed.
             _remainingTestCases.Clear();
+            _testCasesKept.Clear();
             _remainingTestCases.AddRange(_testSuite.TestCaseIds);
             _testCasesToAdd.Clear();
         }
