@@ -74,7 +74,7 @@ namespace BelroDor.AzureDevOps.TfsIntegration.TypedWrappers
         {
             base.SaveInternal(updatedTestSuite, testManagementHttpClient);
 
-            if (_testCaseIds.CalculateDiff(out var added, out var removed))
+            if (_testCaseIds != null && _testCaseIds.CalculateDiff(out var added, out var removed))
             {
                 // Removals are sent before additions.
                 if (removed.Any())
