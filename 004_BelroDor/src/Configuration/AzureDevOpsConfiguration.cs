@@ -39,6 +39,7 @@ namespace BelroDor.Configuration
             TestCaseWorkItemName != null ||
             TestSuiteWorkItemName != null ||
             TestsRelationName != null ||
+            RelatedRelationName != null ||
             TestPlanWorkItemName != null;
 
         public void CheckConfiguration()
