@@ -131,6 +131,8 @@ public class BelroDorConfigurationLoader : IBelroDorConfigurationLoader
     private IEnumerable<string> GetParentConfigFiles(string configFilePath)
     {
         var dir = Path.GetDirectoryName(configFilePath);
+        if (dir == string.Empty)
+            dir = ".";
         if (dir != null)
         {
             // ReSharper disable once AssignNullToNotNullAttribute
