@@ -9,11 +9,12 @@ namespace BelroDor.Parsing
         public string? ArtifactLabel { get; }
         public CodeSpan SourceSpan { get; }
         /// <summary>
-        /// Plain tag: Prefix, ArtifactId and ArtifactLabel are left unset.
+        /// Plain tag: ArtifactId is the tag name; Prefix and ArtifactLabel are left unset.
         /// </summary>
         public CodeFileLocalTestCaseTag(string name, CodeSpan sourceSpan) : base(name)
         {
             SourceSpan = sourceSpan;
+            ArtifactId = name;
         }
 
         /// <summary>
