@@ -44,6 +44,6 @@ namespace BelroDor.Plugins
         /// Explicit interface member: only callers typed as IBelroDorServiceProvider see
         /// GetService, and it simply forwards to GetBuiltInService.
         /// </summary>
-        TService? IBelroDorServiceProvider.GetService<TService>() where TService : class => this.GetBuiltInService<TService>();
+        TService? IBelroDorServiceProvider.GetService<TService>() where TService : default => this.GetBuiltInService<TService>();
     }
 }
