@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -165,11 +166,11 @@ namespace BelroDor.PublishTestResults.Loaders
 
         /// <summary>
         /// The time attribute is seconds as a decimal number, e.g. "1.25" gives 1.25 s; missing or
-        /// unparseable values give null. Parsing uses the current culture.
+        /// unparseable values give null. Parsing uses the invariant culture.
         /// </summary>
         private TimeSpan? GetDuration(string? duration)
         {
-            if (string.IsNullOrEmpty(duration) || !double.TryParse(duration, out double durationNum))
+            if (string.IsNullOrEmpty(duration) || !double.TryParse(duration, NumberStyles.Float, CultureInfo.InvariantCulture, out double durationNum))
             {
                 return null;
             }
