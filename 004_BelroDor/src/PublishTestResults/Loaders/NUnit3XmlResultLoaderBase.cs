@@ -171,12 +171,12 @@ namespace BelroDor.PublishTestResults.Loaders
         }
 
         /// <summary>
-        /// Duration is seconds as a decimal, e.g. "0.5" gives 500 ms; parsed with the current
+        /// Duration is seconds as a decimal, e.g. "0.5" gives 500 ms; parsed with the invariant
         /// culture.
         /// </summary>
         private TimeSpan? GetDuration(string? duration)
         {
-            if (string.IsNullOrEmpty(duration) || !double.TryParse(duration, out double durationNum))
+            if (string.IsNullOrEmpty(duration) || !double.TryParse(duration, NumberStyles.Float, CultureInfo.InvariantCulture, out double durationNum))
             {
                 return null;
             }
