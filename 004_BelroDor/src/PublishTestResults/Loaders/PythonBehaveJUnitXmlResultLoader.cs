@@ -63,9 +63,9 @@ namespace BelroDor.PublishTestResults.Loaders
             //the error is related to the first failed step
             var failedStepResults = stepResults.Where(sr => sr.Outcome == TestOutcome.Failed).ToArray();
 
-            // The error message is only spread when more than one step failed; with a single
-            // failure no step gets the message here.
-            if (failedStepResults.Length > 1)
+            // The error message goes to the first failed step; any further failed steps get
+            // "N/A" here.
+            if (failedStepResults.Length > 0)
             {
                 failedStepResults[0].ErrorMessage = testResult.ErrorMessage;
                 foreach (var failedStepResult in failedStepResults.Skip(1))
