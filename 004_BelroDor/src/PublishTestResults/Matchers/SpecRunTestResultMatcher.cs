@@ -25,7 +25,7 @@ namespace BelroDor.PublishTestResults.Matchers
 
             // name only can contain the scenario name OR the featureName is appended
             Regex testNameRe = scenarioLocalTestCase.IsScenarioOutline
-                ? new Regex("^" + Regex.Escape(scenarioName) + ", .+(?<fullName> in " + Regex.Escape(featureName) + "( \\(target:.*\\))?)?$")
+                ? new Regex("^" + Regex.Escape(scenarioName) + ", .+?(?<fullName> in " + Regex.Escape(featureName) + "( \\(target:.*\\))?)?$")
                 : new Regex("^" + Regex.Escape(scenarioName) + "(?<fullName> in " + Regex.Escape(featureName) + "( \\(target:.+\\))?)?$");
 
             return new MatchResultSelector($"<name> matches '{testNameRe}' and <fullName> matches or <className> generated from '{featureName}'",
