@@ -200,6 +200,8 @@ public class XUnitTestRunnerResultMatcher : GherkinTestRunnerResultMatcher
     /// </summary>
     private string RemoveEscaping(string text)
     {
+        if (text == null)
+            return null;
         int index = 0;
 
         var escSepIndex = text.IndexOf('\\', index);
