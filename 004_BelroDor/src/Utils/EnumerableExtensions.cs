@@ -15,9 +15,9 @@ namespace BelroDor.Utils
             var sourceArray = source.ToArray();
             var otherArray = other.ToArray();
             var count = sourceArray.Length;
-            // Intersect removes duplicates, so sequences with repeated items (e.g. [a,a,b] and
-            // [a,b,b]) return false even when they are permutations of each other.
-            return count == otherArray.Length && sourceArray.Intersect(otherArray).Count() == count;
+            // Every distinct item must occur the same number of times in both sequences, so repeated
+            // items (e.g. [a,a,b] and [a,b,b]) are compared by their counts.
+            return count == otherArray.Length && sourceArray.GroupBy(x => x).All(g => otherArray.Count(o => EqualityComparer<T>.Default.Equals(o, g.Key)) == g.Count());
         }
 
         /// <summary>
