@@ -228,8 +228,8 @@ namespace BelroDor.Utils
                         Func<JArray, JToken> arrayValueGetter = co =>
                         {
                             // Negative indexes always pass the Count test; "[^n]" with n above
-                            // Count makes co.Count + arrayIndex negative and the indexer throws.
-                            if (arrayIndex != int.MinValue && co.Count > arrayIndex)
+                            // Count makes co.Count + arrayIndex negative and returns null.
+                            if (arrayIndex != int.MinValue && co.Count > arrayIndex && co.Count + arrayIndex >= 0)
                                 return co[arrayIndex < 0 ? co.Count + arrayIndex : arrayIndex];
                             return null;
 
@@ -242,7 +242,7 @@ namespace BelroDor.Utils
                             while (a.Count <= arrayIndex)
                                 a.Add(new JValue((string)null));
 
-                            if (arrayIndex == int.MinValue || arrayIndex >= a.Count)
+                            if (arrayIndex == int.MinValue || arrayIndex >= a.Count || a.Count + arrayIndex < 0)
                                 a.Add(v);
                             else if(arrayIndex < 0)
                                 a[a.Count + arrayIndex] = v;
