@@ -350,8 +350,8 @@ namespace BelroDor.Integration.Jira.JiraTcm
                         continue;
 
                     case "System.Tags":
-                        // A null tag value becomes [""], a single empty label.
-                        issueUpdateOrCreate.Fields["labels"] = (update.ValueAsString ?? "").Split(';');
+                        // A null or empty tag value becomes an empty array, which clears the labels.
+                        issueUpdateOrCreate.Fields["labels"] = (update.ValueAsString ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                         anyPropertyChange = true;
                         continue;
 
