@@ -328,17 +328,17 @@ namespace BelroDor.Integration.Jira.ZephyrScale
                         }
                         break;
                     case "System.Tags":
-                        testCaseUpdateOrCreate.Labels = (update.ValueAsString ?? "").Split(';');
+                        testCaseUpdateOrCreate.Labels = (update.ValueAsString ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                         hasChanges = true;
                         break;
                     case "__testCaseSourceHash":
                         // real fields value is stored in hash, visual value should be stored as source version
                         if (update.Value is ScenarioSyncHash hash)
                         {
-                            // Replaces the whole CustomFields dictionary, which drops any custom
-                            // values set earlier in this loop. Whether those survive depends on
-                            // the order of the updates.
-                            testCaseUpdateOrCreate.CustomFields = new Dictionary<string, object>() { { "BelroDor-Source-Version", hash.GetTrackableHashRepresentation() } };
+                            // Adds to the CustomFields dictionary, keeping any custom values set
+                            // earlier in this loop.
+                            testCaseUpdateOrCreate.CustomFields ??= [];
+                            testCaseUpdateOrCreate.CustomFields["BelroDor-Source-Version"] = hash.GetTrackableHashRepresentation();
                             hasChanges = true;
                         }
                         break;
