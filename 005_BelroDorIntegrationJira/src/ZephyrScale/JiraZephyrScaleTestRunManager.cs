@@ -285,7 +285,7 @@ public class JiraZephyrScaleTestRunManager
             // Iteration indexes count only inner results that are not part of a re-run. The first
             // such result is index 0 and appears as "_Iteration1" in file names.
             foreach ((int, TestRunTestResult) iterationResult in 
-                     testRunTestResult.InnerResults.Where(ir => !ir.IsPartOfReRun)
+                     FixInnerResultOrder(testRunTestResult.InnerResults.Where(ir => !ir.IsPartOfReRun))
                                       .Select((ir, iri) => (iri, ir)))
             {
                 AddOutputAttachments(iterationResult.Item2,
