@@ -76,7 +76,7 @@ namespace BelroDor.Integration.Jira.ZephyrScale.RestApiV1
 
                     connection.ExecutePut(
                         $"/rest/tests/1.0/testscriptresult/{postPatchTestScriptResult.Id}",
-                        new { testResultStatusId = postPatchTestScriptResult.Id, comment = originalScriptResult.Comment, statusId = statusValue.Id }
+                        new { testResultStatusId = statusValue.Id, comment = originalScriptResult.Comment, statusId = statusValue.Id }
                     );
                 }
 
