@@ -324,7 +324,7 @@ namespace BelroDor.MTM.Synchronizer
 
                 var docString = step.Argument as DocString;
                 if (docString != null)
-                    return docString.Location.Line  + docString.Content.Count(c => c=='\n') + 3;
+                    return docString.Location.Line  + (string.IsNullOrEmpty(docString.Content) ? 1 : docString.Content.Count(c => c=='\n') + 2);
                 return step.Location.Line;
             }
 
