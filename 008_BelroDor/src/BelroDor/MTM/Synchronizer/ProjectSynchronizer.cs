@@ -180,16 +180,18 @@ namespace BelroDor.MTM.Synchronizer
             {
                 // The project URL tag is added or updated only when this file is already being
                 // modified.
+                var tagOk = true;
                 if (updater.IsDirty && BddProject.IsSpecFlowProject)
-                    EnsureTfsUrlTag();
+                    tagOk = EnsureTfsUrlTag();
 
-                FlushUpdater(featureFile, forceGeneration);
+                if (tagOk)
+                    FlushUpdater(featureFile, forceGeneration);
             }
         }
 
         /// <summary>
-        /// In build server mode a missing or different URL tag is only reported; the return value
-        /// is not used by its caller, so the rest of the file's pending edits are still flushed.
+        /// In build server mode a missing or different URL tag is only reported and false is
+        /// returned, so the caller does not flush the file's pending edits.
         /// </summary>
         private bool EnsureTfsUrlTag()
         {
