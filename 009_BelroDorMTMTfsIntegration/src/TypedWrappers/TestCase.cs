@@ -236,12 +236,14 @@ namespace BelroDor.MTM.TfsIntegration.TypedWrappers
             }
 
             foreach (var change in added.Select(i => new { Item = i, Op = Operation.Add })
-                .Concat(removed.Select(i => new {Item = i, Op = Operation.Remove})))
+                .Concat(removed.OrderByDescending(IndexOfRelation).Select(i => new {Item = i, Op = Operation.Remove})))
             {
                 patchDocument.Add(new JsonPatchOperation
                 {
                     Operation = change.Op,
-                    Path = "/relations/-",
+                    Path = change.Op == Operation.Remove
+                        ? "/relations/" + IndexOfRelation(change.Item).ToString(CultureInfo.InvariantCulture)
+                        : "/relations/-",
                     Value = new
                     {
                         rel = change.Item.TypeReferenceName,
@@ -249,6 +251,16 @@ namespace BelroDor.MTM.TfsIntegration.TypedWrappers
                     }
                 });
             }
+        }
+
+        private int IndexOfRelation(ParsedWorkItemRelation relation)
+        {
+            var url = relation.WorkItemUrl ?? relationTypes.GetWorkItemUrl(relation.WorkItemId);
+            return workItem.Relations
+                .Select((r, index) => new { Relation = r, Index = index })
+                .First(x => x.Relation.Rel == relation.TypeReferenceName
+                            && string.Equals(x.Relation.Url, url, StringComparison.OrdinalIgnoreCase))
+                .Index;
         }
 
         private static void AddComment(string comment, JsonPatchDocument patchDocument)
