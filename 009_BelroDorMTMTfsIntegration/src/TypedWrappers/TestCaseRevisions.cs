@@ -46,7 +46,7 @@ namespace BelroDor.MTM.TfsIntegration.TypedWrappers
 
             var tfsWorkItems = workItemTrackingClient.GetRevisionsAsync(
                 id: workItemId,
-                top: rev,
+                top: rev - revOfFirstItemInBatch + 1,
                 skip: revOfFirstItemInBatch - 1,
                 expand: WorkItemExpand.None).Result;
 
