@@ -508,7 +508,7 @@ namespace BelroDor.Expressions
             switch (fieldName)
             {
                 case TagsField: return CreateTagPredicate(valueToken, true);
-                case SourceFileField: return CreateSourceFilePredicate(valueToken);
+                case SourceFileField: return new PathSpecifier(valueToken.Value, _baseFolder, _fileSystem, this._bddProjectProvider, valueToken);
                 case NameField: return CreateLocalTestCaseNamePredicate(valueToken);
                 default: throw new LogicalExpressionException($"Field '{fieldName}' is not supported.");
             }
