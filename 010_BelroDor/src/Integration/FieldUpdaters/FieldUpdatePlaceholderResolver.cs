@@ -71,7 +71,7 @@ namespace BelroDor.Integration.FieldUpdaters
             }));
             // Alternatives are the "env:NAME" form plus every known placeholder name; unknown
             // placeholders do not match and stay in the text unchanged.
-            _replaceRegex = new Lazy<Regex>(() => new Regex(@"\{(?<name>env\:(?<env>[^\}\s]+)|" + string.Join("|", _replaces.Value.Keys.Select(GetPlaceHolderRegex)) + @")" + LOADER_REGEX + @"\}"));
+            _replaceRegex = new Lazy<Regex>(() => new Regex(@"\{(?<name>env\:(?<env>[^\}\s]+?)|" + string.Join("|", _replaces.Value.Keys.Select(GetPlaceHolderRegex)) + @")" + LOADER_REGEX + @"\}"));
         }
 
         private static string GetPlaceHolderRegex(string placeholder)
