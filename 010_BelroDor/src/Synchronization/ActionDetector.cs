@@ -331,12 +331,12 @@ namespace BelroDor.Synchronization
         {
             var target = (source == ConflictResolutionResult.Remote) ? ConflictResolutionResult.Local : ConflictResolutionResult.Remote;
 
-            ConflictResolutionResult decision = _conflictResolver.ResolveConflict($"Conflict: Test Case #{artifactSyncContext.Identifier} has been updated both in Azure DevOps and locally. Which version you want to choose? (Choosing {target.ToString().ToLower()} will skip updating {source.ToString().ToLower()} version.)", localArtifactSyncData, remoteArtifactSyncData, localHash, remoteHash, artifactSyncContext.SourceDocument.KeywordParser);
+            ConflictResolutionResult decision = _conflictResolver.ResolveConflict($"Conflict: Test Case #{artifactSyncContext.Identifier} has been updated both in Azure DevOps and locally. Which version you want to choose? (Choosing {target.ToString().ToLower()} will update {source.ToString().ToLower()} version.)", localArtifactSyncData, remoteArtifactSyncData, localHash, remoteHash, artifactSyncContext.SourceDocument.KeywordParser);
             switch (decision)
             {
                 case ConflictResolutionResult.Local:
                 case ConflictResolutionResult.Remote:
-                    if (target == decision)
+                    if (source == decision)
                     {
                         return ConflictResolutionMethod.Skip;
                     }
