@@ -19,7 +19,8 @@ public static class ChecksumCalculator
         {
             using var stream = fileSystem.File.OpenRead(filePath);
             // Produces lowercase hex without separators, 32 characters for MD5.
-            return BitConverter.ToString(Md5.Value!.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+            lock (Md5)
+                return BitConverter.ToString(Md5.Value!.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
         }
         catch (Exception)
         {
