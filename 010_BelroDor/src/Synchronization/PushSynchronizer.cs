@@ -378,7 +378,7 @@ namespace BelroDor.Synchronization
 
         /// <summary>
         /// When the pre-update has not run, this uses ExceptAlwaysOnly and runs the pre-update
-        /// tasks itself, so that each group runs exactly once.
+        /// field updaters and tasks itself, so that each group runs exactly once.
         /// </summary>
         private void UpdateAdditionalFields(ArtifactSyncContext artifactSyncContext, bool changedWithoutFlags = true, bool preUpdateExecuted = false)
         {
@@ -388,7 +388,7 @@ namespace BelroDor.Synchronization
 
             if (!preUpdateExecuted)
             {
-                PerformAdditionalPreUpdateTasks(artifactSyncContext);
+                PreUpdateAdditionalFields(artifactSyncContext);
             }
 
             if (artifactSyncContext.LinksOnChange is not null && changedWithoutFlags)
@@ -487,7 +487,7 @@ namespace BelroDor.Synchronization
             TestStepData? lastTestStep = null;
             foreach (var item in source)
             {
-                if (item.IsExpectedResultSpecified && lastTestStep is not null && !lastTestStep.IsExpectedResultSpecified)
+                if (item.IsExpectedResultSpecified && !item.IsActionSpecified && lastTestStep is not null && !lastTestStep.IsExpectedResultSpecified)
                 {
                     lastTestStep.CopyExpectedResultFrom(item);
                     continue;
