@@ -51,7 +51,7 @@ namespace BelroDor.AzureDevOps.Configuration
         /// </summary>
         public void CheckConfiguration()
         {
-            if (TcmSolution == default(JiraTcmSolution))
+            if (TcmSolution == JiraTcmSolution.Undefined)
             {
                 throw new BelroDorConfigurationException("The 'tcmSolution' setting must be specified for 'jira' configuration.");
             }
