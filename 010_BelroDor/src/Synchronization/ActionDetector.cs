@@ -323,8 +323,8 @@ namespace BelroDor.Synchronization
         }
 
         /// <summary>
-        /// Asks the user which side wins. source is the side that would be overwritten. Picking the
-        /// other side means skip, picking source means update. For example, a push passes Remote:
+        /// Asks the user which side wins. source is the side that would be overwritten. Picking
+        /// source means skip, picking the other side means update. For example, a push passes Remote:
         /// choosing Remote gives Skip, and choosing Local gives Update.
         /// </summary>
         private ConflictResolutionMethod ResolveConflictInteractively(ArtifactSyncData localArtifactSyncData, TestCaseHash localHash, ArtifactSyncData remoteArtifactSyncData, TestCaseHash remoteHash, IArtifactSyncContext artifactSyncContext, ConflictResolutionResult source)
