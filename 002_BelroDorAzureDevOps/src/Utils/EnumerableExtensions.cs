@@ -7,15 +7,15 @@ namespace BelroDor.AzureDevOps.Utils
     public static class EnumerableExtensions
     {
         /// <summary>
-        /// Same length and every source item found in other. Intersect removes duplicates, so a
-        /// source with repeated items never counts as equivalent, even to itself.
+        /// Same length and every distinct item occurs the same number of times in both, so a
+        /// source with repeated items is equivalent to itself.
         /// </summary>
         public static bool IsEquivalentTo<T>(this IEnumerable<T> source, IEnumerable<T> other)
         {
             var sourceArray = source.ToArray();
             var otherArray = other.ToArray();
             int length = sourceArray.Length;
-            return length == otherArray.Length && sourceArray.Intersect(otherArray).Count() == length;
+            return length == otherArray.Length && sourceArray.GroupBy(x => x).All(g => otherArray.Count(o => EqualityComparer<T>.Default.Equals(o, g.Key)) == g.Count());
         }
 
         /// <summary>
