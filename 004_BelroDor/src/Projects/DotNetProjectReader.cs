@@ -112,9 +112,9 @@ namespace BelroDor.Projects
 
         private string GetMsBuildProperty(XDocument xDocument, bool newProjectSystem, string propertyName)
         {
-            // SingleOrDefault throws if the property appears more than once, e.g. in two
-            // PropertyGroups; that surfaces as a load failure.
-            var element = xDocument.Descendants(GetNameWithNamespace(propertyName, newProjectSystem)).SingleOrDefault();
+            // When the property appears more than once, e.g. in two conditional PropertyGroups,
+            // the first occurrence is used.
+            var element = xDocument.Descendants(GetNameWithNamespace(propertyName, newProjectSystem)).FirstOrDefault();
             return element?.Value;
         }
 
