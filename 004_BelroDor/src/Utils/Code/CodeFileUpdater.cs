@@ -39,8 +39,7 @@ namespace BelroDor.Utils.Code
             public bool HasOverlappingRemoveWith(Change other)
             {
                 return HasRemove && other.HasRemove &&
-                    ((other.SourceCodeIndex >= SourceCodeIndex && other.SourceCodeIndex <= RemoveEnd) ||
-                     (other.RemoveEnd >= SourceCodeIndex && other.RemoveEnd <= RemoveEnd));
+                    other.SourceCodeIndex <= RemoveEnd && other.RemoveEnd >= SourceCodeIndex;
             }
         }
 
