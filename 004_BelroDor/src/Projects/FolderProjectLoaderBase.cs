@@ -79,11 +79,15 @@ namespace BelroDor.Projects
 
         protected string MakeRelative(string featureFilePath, string rootFolder)
         {
-            // The prefix check is ordinal-culture and case-sensitive; a path outside the root is
-            // returned unchanged, still absolute.
-            return featureFilePath.StartsWith(rootFolder)
+            // The prefix check is ordinal-culture and case-sensitive and must end at a folder
+            // boundary; a path outside the root is returned unchanged, still absolute.
+            var root = rootFolder.TrimEnd(BelroDor.IO.Path.DirectorySeparatorChar, BelroDor.IO.Path.AltDirectorySeparatorChar);
+            return featureFilePath.StartsWith(root) &&
+                   (featureFilePath.Length == root.Length ||
+                    featureFilePath[root.Length] == BelroDor.IO.Path.DirectorySeparatorChar ||
+                    featureFilePath[root.Length] == BelroDor.IO.Path.AltDirectorySeparatorChar)
                 ? featureFilePath
-                    .Substring(rootFolder.Length)
+                    .Substring(root.Length)
                     .TrimStart(BelroDor.IO.Path.DirectorySeparatorChar, BelroDor.IO.Path.AltDirectorySeparatorChar)
                 : featureFilePath;
         }
