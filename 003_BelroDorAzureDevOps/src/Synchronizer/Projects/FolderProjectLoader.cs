@@ -34,9 +34,13 @@ namespace BelroDor.AzureDevOps.Synchronizer.Projects
         {
             // Ordinal-free, case-sensitive prefix test: a folder outside the base folder, or one
             // with differing case, keeps its full path.
-            if (featureFilePath.StartsWith(rootFolder))
+            var root = rootFolder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            if (featureFilePath.StartsWith(root) &&
+                (featureFilePath.Length == root.Length ||
+                 featureFilePath[root.Length] == Path.DirectorySeparatorChar ||
+                 featureFilePath[root.Length] == Path.AltDirectorySeparatorChar))
             {
-                return featureFilePath.Substring(rootFolder.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                return featureFilePath.Substring(root.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             }
 
             return featureFilePath;
