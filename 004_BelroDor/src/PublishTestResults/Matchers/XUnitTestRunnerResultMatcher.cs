@@ -155,6 +155,8 @@ public class XUnitTestRunnerResultMatcher : GherkinTestRunnerResultMatcher
                 var endArrIndex = GetNextIndexOf(text, idx + 1, ']');
                 startIndex = endArrIndex >= 0 ? endArrIndex + 1 : idx + 1;
             }
+            else
+                startIndex = idx + 1;
         } while (startIndex < text.Length);
 
         return -1;
