@@ -3,6 +3,7 @@ using BelroDor.AzureDevOps.SpecFlow;
 using BelroDor.AzureDevOps.Utils;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -135,8 +136,8 @@ namespace BelroDor.AzureDevOps.PublishTestResults.Loaders
 
         private TimeSpan? GetDuration(string duration)
         {
-            // Seconds, parsed with the current culture, as in the JUnit loader.
-            if (string.IsNullOrEmpty(duration) || !double.TryParse(duration, out var secondsDuration)) return null;
+            // Seconds, parsed with the invariant culture, as in the JUnit loader.
+            if (string.IsNullOrEmpty(duration) || !double.TryParse(duration, NumberStyles.Float, CultureInfo.InvariantCulture, out var secondsDuration)) return null;
             return TimeSpan.FromSeconds(secondsDuration);
         }
 
