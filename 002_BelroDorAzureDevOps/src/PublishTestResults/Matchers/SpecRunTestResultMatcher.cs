@@ -20,7 +20,7 @@ namespace BelroDor.AzureDevOps.PublishTestResults.Matchers
             string scenarioName = scenarioLocalTestCase.Name;
             string featureName = featureFileLocalTestCaseContainer.Name;
             Regex testNameRe = scenarioLocalTestCase.IsScenarioOutline
-                ? new Regex("^" + Regex.Escape(scenarioName) + @", .+(?<fullName> in " + Regex.Escape(featureName) + @"( \(target:.*\))?)?$")
+                ? new Regex("^" + Regex.Escape(scenarioName) + @", .+?(?<fullName> in " + Regex.Escape(featureName) + @"( \(target:.*\))?)?$")
                 : new Regex("^" + Regex.Escape(scenarioName) + @"(?<fullName> in " + Regex.Escape(featureName) + @"( \(target:.+\))?)?$");
 
             return new MatchResultSelector(
