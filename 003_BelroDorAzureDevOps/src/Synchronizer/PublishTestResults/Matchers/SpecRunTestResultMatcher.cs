@@ -22,10 +22,9 @@ namespace BelroDor.AzureDevOps.Synchronizer.PublishTestResults.Matchers
 
         protected override MatchResultSelector GetScenarioOutlineResultSelector(string featureName, string scenarioName, string featureFilePath, string defaultNamespace)
         {
-            // Outline examples add ", <arguments>" after the scenario name. The greedy ".+" can
-            // take in the " in <feature>" text too, so the fullName group may fail and the class
-            // name check then decides.
-            Regex testNameRe = new Regex("^" + Regex.Escape(scenarioName) + @", .+(?<fullName> in " + Regex.Escape(featureName) + @"( \(target:.*\))?)?$");
+            // Outline examples add ", <arguments>" after the scenario name. The lazy ".+?" stops
+            // before the " in <feature>" text, so the fullName group matches when it is present.
+            Regex testNameRe = new Regex("^" + Regex.Escape(scenarioName) + @", .+?(?<fullName> in " + Regex.Escape(featureName) + @"( \(target:.*\))?)?$");
             return new MatchResultSelector($"outlineTestNameRe: {testNameRe}", GetSelectorLambda(featureName, testNameRe));
         }
 
