@@ -107,6 +107,7 @@ namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration
             // After saving, the current suite contents become the baseline for matching in the
             // next sync.
             _remainingTestCases.Clear();
+            _testCasesKept.Clear();
             _remainingTestCases.AddRange(_testSuite.TestCaseIds);
             _testCasesToAdd.Clear();
         }
