@@ -271,7 +271,8 @@ namespace BelroDor.Integration.AzureDevOps
 
 		/// <summary>
 		/// Removals are added before additions and address relations by their index in the fetched
-		/// item; the server applies them in order, so the indexes refer to the original list.
+		/// item; the server applies them in order, so they go from the highest index down and an
+		/// earlier removal does not shift a later index.
 		/// </summary>
 		private void AddRelations(ManagedWorkItem workItem, JsonPatchDocument patchDocument, IWorkItemTrackingHttpClient workItemTrackingHttpClient, IGitHttpClient gitHttpClient)
 		{
@@ -280,7 +281,7 @@ namespace BelroDor.Integration.AzureDevOps
 				return;
 			}
 
-			foreach (var relation in removed)
+			foreach (var relation in removed.OrderByDescending(r => r.RelationIndex))
 			{
 				patchDocument.Add(
 					new JsonPatchOperation
