@@ -253,8 +253,9 @@ namespace BelroDor.AzureDevOps.TfsIntegration.TypedWrappers
                 });
             }
 
-            // Removals address relations by their original index.
-            foreach (var item in removed)
+            // Removals address relations by their original index, from the highest down, so an
+            // earlier removal does not shift a later index.
+            foreach (var item in removed.OrderByDescending(r => r.RelationIndex))
             {
                 patchDocument.Add(new JsonPatchOperation()
                 {
