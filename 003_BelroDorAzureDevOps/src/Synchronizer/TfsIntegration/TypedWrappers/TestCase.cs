@@ -176,8 +176,9 @@ namespace BelroDor.AzureDevOps.Synchronizer.TfsIntegration.TypedWrappers
                 });
 
             // Uses each relation's index from load time. The adds above append at "/-", so they do
-            // not shift these indexes.
-            foreach (var relationToRemove in removed)
+            // not shift these indexes; they go from the highest down, so an earlier removal does
+            // not shift a later one.
+            foreach (var relationToRemove in removed.OrderByDescending(r => r.RelationIndex))
                 patchDocument.Add(new JsonPatchOperation()
                 {
                     Operation = Operation.Remove,
