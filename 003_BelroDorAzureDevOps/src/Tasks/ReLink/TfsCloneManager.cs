@@ -74,7 +74,7 @@ namespace BelroDor.AzureDevOps.Tasks.ReLink
                 }
 
                 var sourceTestPlan = _testPlanHttpClient.GetPlanById(_settings.TeamProjectName, TestPlanIdentifier.CreateExisting(cloneInformation.sourceTestPlan.Id).GetExistingNumericId());
-                var destTestPlan = _testPlanHttpClient.GetPlanById(_settings.TeamProjectName, TestPlanIdentifier.CreateExisting(cloneInformation.destinationTestPlan.Id).GetExistingNumericId());
+                var destTestPlan = _testPlanHttpClient.GetPlanById(cloneInformation.destinationTestPlan.Project.Name, TestPlanIdentifier.CreateExisting(cloneInformation.destinationTestPlan.Id).GetExistingNumericId());
 
                 // Duplicate suite ids are removed so each source suite is mapped once and
                 // Dictionary.Add does not throw on a repeated key.
