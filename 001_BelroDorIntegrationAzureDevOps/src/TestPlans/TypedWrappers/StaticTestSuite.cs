@@ -78,7 +78,7 @@ namespace BelroDor.Integration.AzureDevOps.TestPlans.TypedWrappers
             // The base save runs first so updatedTestSuite carries the remote id used by the
             // membership calls.
             base.SaveInternal(updatedTestSuite, testManagementHttpClient);
-            if (this._testCaseIds.CalculateDiff(out var added, out var removed))
+            if (this._testCaseIds != null && this._testCaseIds.CalculateDiff(out var added, out var removed))
             {
                 // Removals go before additions.
                 if (removed.Any())
