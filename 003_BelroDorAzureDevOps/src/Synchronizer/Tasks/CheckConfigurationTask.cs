@@ -183,7 +183,7 @@ namespace BelroDor.AzureDevOps.Synchronizer.Tasks
                 if (remoteConfiguration.ProjectUrl.EndsWith("*"))
                 {
                     var baseUrl = remoteConfiguration.ProjectUrl.Substring(0, remoteConfiguration.ProjectUrl.Length - 1);
-                    if (_configuration.Remote.ProjectUrl.StartsWith(baseUrl))
+                    if (_configuration.Remote.ProjectUrl?.StartsWith(baseUrl) == true)
                         resolvedRemotes.Add(remoteConfiguration);
                 }
                 else
