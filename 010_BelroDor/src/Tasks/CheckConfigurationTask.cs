@@ -440,7 +440,7 @@ namespace BelroDor.Tasks
                 {
                     string basicUrl = remoteProjectUrl.Substring(0, remoteProjectUrl.Length - 1);
 
-                    if (Configuration.Remote.GetCombinedProjectUrl().StartsWith(basicUrl))
+                    if (Configuration.Remote.GetCombinedProjectUrl()?.StartsWith(basicUrl) == true)
                     {
                         knownRemotesForUrl.Add(knownRemote);
                     }
