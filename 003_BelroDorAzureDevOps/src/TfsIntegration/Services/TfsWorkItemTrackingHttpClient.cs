@@ -82,6 +82,7 @@ namespace BelroDor.AzureDevOps.TfsIntegration.Services
             {
                 return _workItemTrackingHttpClient.CreateAttachmentAsync(
                     stream: fileStream,
+                    fileName: Path.GetFileName(fileName),
                     project: projectName,
                     areaPath: areaPath).Result;
             }
