@@ -88,9 +88,8 @@ namespace BelroDor.AzureDevOps.Tasks
                         throw new BelroDorConfigurationException("If not specified the '--testResultFile' (-r) command line argument, 'filePath' or 'files' must be specified in 'publishTestResults/testResult' configuration. Invoke 'BelroDor4AzureDevOps help publish-test-results' to see the command line options.");
                     }
 
-                    // A test suite may also come from a known remote only after resolution. At
-                    // this point only the values from 'remote', 'publishTestResults' or
-                    // multi-suite publishing count.
+                    // Known remotes are merged first, so a test suite given there also counts.
+                    ResolveRemoteConfiguration(context);
                     if (_configuration.Remote.TestSuite == null && _configuration.PublishTestResults.TestSuite == null &&
                         !_configuration.Customizations.MultiSuitePublishTestResults.Enabled)
                     {
