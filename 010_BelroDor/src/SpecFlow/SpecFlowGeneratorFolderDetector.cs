@@ -56,12 +56,19 @@ namespace BelroDor.SpecFlow
                 return null;
             }
 
-            // Packages are sorted so that the last one is treated as the most recent version.
-            specFlowPackages = specFlowPackages.SafeOrderBy().ToArray();
+            // Packages are sorted by the version in the folder name, so that the last one is the
+            // most recent version.
+            specFlowPackages = specFlowPackages.OrderBy(GetPackageVersion).ThenBy(p => p, StringComparer.Ordinal).ToArray();
             tracer.LogVerbose("Detected SpecFlow packages: " + string.Join(", ", specFlowPackages));
             // The generator is the tools subfolder of that package, whose existence was checked
             // while searching.
             return Path.Combine(specFlowPackages.Last(), "tools");
+        }
+
+        private static Version GetPackageVersion(string packageFolder)
+        {
+            var match = Regex.Match(Path.GetFileName(packageFolder), @"\d+\.\d+\.\d+");
+            return match.Success && Version.TryParse(match.Value, out var version) ? version : new Version(0, 0);
         }
 
         private static string[] FindLocalSpecFlowPackages(string packagesFolder)
