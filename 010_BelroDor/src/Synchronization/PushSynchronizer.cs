@@ -280,9 +280,9 @@ namespace BelroDor.Synchronization
                     var workItemIdentifier = linkData.WorkItemIdentifier;
                     var title = GetWorkItemTitle(integrationServices, workItemIdentifier, artifactSyncContext.CommandContext);
 
-                    // A title that could not be fetched is null. If the tag already has a label,
-                    // that label still counts as different, so the update uses a null title.
-                    if (structuredSourceTag.ResourceLabel == null || !ResourceLabelComparer.Instance.Equals(structuredSourceTag.ResourceLabel, title))
+                    // A title that could not be fetched is null; then nothing is queued and the
+                    // existing label is kept.
+                    if (title != null && (structuredSourceTag.ResourceLabel == null || !ResourceLabelComparer.Instance.Equals(structuredSourceTag.ResourceLabel, title)))
                     {
                         artifactSyncContext.LocalTestCaseContainerUpdateActions.Add(("Update linked Work Item title", updater => updater.UpdateResourceLink(artifactSyncContext.LocalArtifact, new ResourceLink(structuredSourceTag.ResourceId, "__workItem", null, null, linkData.SourceTag), new ResourceLink(structuredSourceTag.ResourceId, "__workItem", null, title, null))));
                     }
