@@ -227,7 +227,7 @@ namespace BelroDor.Integration.FieldUpdaters
             // "env:" accepts any name without "}" or whitespace. The alternation keeps dictionary
             // order, so a key that is a prefix of a later key could match first if the later one
             // carries a loader suffix.
-            var regex = new Regex($@"\{{(?<name>env\:(?<env>[^\}}\s]+)|{NewLinePlaceholderName}|{string.Join("|", placeHolders)})(\:(?<loader>\w+))?\}}");
+            var regex = new Regex($@"\{{(?<name>env\:(?<env>[^\}}\s]+?)|{NewLinePlaceholderName}|{string.Join("|", placeHolders)})(\:(?<loader>\w+))?\}}");
 
             return regex;
         }
