@@ -40,6 +40,23 @@ namespace BelroDor.MTM.Tests
         }
 
         [Fact]
+        public void A_server_change_to_a_scenario_that_ends_in_a_doc_string_keeps_the_line_after_it()
+        {
+            using var run = new ProgramRun();
+            run.WriteFeature("Divide.feature", "Feature: Divide\n\nScenario: Divide two numbers\n\tWhen I divide 10 by 2\n\tThen the screen shows\n\t\t\"\"\"\n\t\t5\n\t\t\"\"\"\nScenario: Divide by one\n\tWhen I divide 7 by 1\n");
+            Assert.Equal(0, run.Run(Push));
+            var nextTag = Regex.Match(run.ReadFeature("Divide.feature"), @"@tc:\d+\s+Scenario: Divide by one").Value;
+            BehindLicenceCheck.ChangeOnServer(BehindLicenceCheck.TestCaseId(run, "Divide.feature"), "System.Title", "Scenario: Divide ten by two");
+
+            BehindLicenceCheck.Synchronize(run);
+
+            var divide = run.ReadFeature("Divide.feature");
+            Assert.Contains("Scenario: Divide ten by two", divide);
+            // The next scenario keeps its test case tag, so it is not pushed as a new test case.
+            Assert.Contains(nextTag, divide);
+        }
+
+        [Fact]
         public void A_server_change_flows_back_without_copying_the_background_into_the_scenario()
         {
             using var run = new ProgramRun();
