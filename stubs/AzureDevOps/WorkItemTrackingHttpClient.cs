@@ -187,17 +187,14 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.WebApi
         }
 
         /// <summary>
-        /// Adds a relation ("-" appends), or removes the one at an index, or, with "-", the one that
-        /// equals the value.
+        /// Adds a relation ("-" appends), or removes the one at an index.
         /// </summary>
         private void ApplyRelation(StoreData store, StoreRevision revision, Operation operation, string index, JToken value)
         {
             var relation = value is JObject ? new StoreRelation { Rel = (string)value["rel"], Url = (string)value["url"] } : null;
             if (operation == Operation.Remove)
             {
-                var position = index == "-" && relation != null
-                    ? revision.Relations.FindIndex(r => r.Rel == relation.Rel && string.Equals(r.Url, relation.Url, StringComparison.OrdinalIgnoreCase))
-                    : int.TryParse(index, out var number) ? number : -1;
+                var position = int.TryParse(index, out var number) ? number : -1;
                 if (position < 0 || position >= revision.Relations.Count)
                     throw new VssServiceException($"The relation '{index}' to remove does not exist.");
                 revision.Relations.RemoveAt(position);

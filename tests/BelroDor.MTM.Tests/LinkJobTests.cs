@@ -24,11 +24,18 @@ namespace BelroDor.MTM.Tests
 
             Assert.Equal(0, run.Run(Push("--wiLinksFromTags", "wi/Child")));
 
-            var testCase = Revision(run, Regex.Match(run.ReadFeature("Divide.feature"), @"@tc:(\d+)").Groups[1].Value);
+            var id = Regex.Match(run.ReadFeature("Divide.feature"), @"@tc:(\d+)").Groups[1].Value;
+            var testCase = Revision(run, id);
             var relation = Assert.Single(testCase["relations"].AsArray());
             Assert.Equal("System.LinkTypes.Hierarchy-Forward", (string)relation["rel"]);
             Assert.EndsWith("/77", (string)relation["url"]);
             Assert.Null(testCase["fields"]["System.Tags"]);
+
+            // Another link type for the same work item replaces the relation.
+            run.WriteFeature("Divide.feature", run.ReadFeature("Divide.feature").Replace("divide by 2", "divide by 5"));
+            Assert.Equal(0, run.Run(Push("--wiLinksFromTags", "wi/Related")));
+            relation = Assert.Single(Revision(run, id)["relations"].AsArray());
+            Assert.Equal("System.LinkTypes.Related", (string)relation["rel"]);
         }
 
         [Fact]
