@@ -5,6 +5,8 @@ using BelroDor.Analyzing;
 using BelroDor.Gherkin;
 using BelroDor.Parsing;
 using BelroDor.Projects;
+using BelroDor.PublishTestResults;
+using BelroDor.PublishTestResults.Matchers;
 using BelroDor.Synchronization;
 using BelroDor.Utils;
 using Xunit;
@@ -13,7 +15,7 @@ namespace BelroDor.Tests
 {
     /// <summary>
     /// Feature files read through the Gherkin source document parser and analyzed into the
-    /// synchronizable test case content, as a push does it.
+    /// synchronizable test case content, as a push does it, and test results matched back to them.
     /// </summary>
     public class GherkinSourceDocumentParserTests : IDisposable
     {
@@ -89,6 +91,18 @@ Scenario Outline: Subtract
             Assert.True(subtractData.IsDataDriven);
             Assert.Equal(new[] { "b", "a" }, subtractData.TestSteps[1].Text.Parts.Where(p => p.IsParameter).Select(p => p.ParameterName));
             Assert.Equal(new[] { "9", "3", "6" }, subtractData.ParamValues[1].Select(v => v.Value));
+        }
+
+        [Fact]
+        public void An_xUnit_outline_result_whose_value_holds_a_closing_bracket_gives_its_example_arguments()
+        {
+            var document = Parse("Feature: Calculator\n\nScenario Outline: Show\n  Then the screen shows <text>\n  Examples:\n    | text |\n    | 5] |\n");
+            var result = new LocalTestResult { Name = "Show(text: \"5]\", exampleTags: [])" };
+
+            var arguments = System.Threading.Tasks.Task.Run(() => new XUnitTestRunnerResultMatcher().GetInvocationArguments(result, document.LocalTestCases[0], document, null));
+
+            Assert.True(arguments.Wait(5000), "matching the result did not end");
+            Assert.Equal("5]", arguments.Result["text"]);
         }
 
         [Fact]
