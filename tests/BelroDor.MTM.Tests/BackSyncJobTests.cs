@@ -7,7 +7,7 @@ using Xunit;
 namespace BelroDor.MTM.Tests
 {
     /// <summary>
-    /// Job 6, back sync (-b): without a licence file the run stops at the licence check; behind it,
+    /// Back sync (-b): without a licence file the run stops at the licence check; behind it,
     /// a test case changed on the server flows back into the feature file, and a change on both
     /// sides asks which one to keep.
     /// </summary>

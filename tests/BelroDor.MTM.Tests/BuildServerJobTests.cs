@@ -6,7 +6,7 @@ using static BelroDor.MTM.Tests.PushJobTests;
 namespace BelroDor.MTM.Tests
 {
     /// <summary>
-    /// Job 8, build server mode (-s): test cases are updated, but no local file changes.
+    /// Build server mode (-s): test cases are updated, but no local file changes.
     /// </summary>
     public class BuildServerJobTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace BelroDor.MTM.Tests
 {
     /// <summary>
-    /// Job 11: --user without --password asks for the password on the console; %VAR% in it is expanded.
+    /// Credentials: --user without --password asks for the password on the console; %VAR% in it is expanded.
     /// </summary>
     public class CredentialJobTests
     {

@@ -8,8 +8,8 @@ using Xunit;
 namespace BelroDor.MTM.Tests
 {
     /// <summary>
-    /// Job 13, Excel examples: a SpecFlow+ Excel project's outline takes its examples from a workbook
-    /// (@source:); a push reads its rows, and back sync (behind the licence check, like job 6) writes
+    /// Excel examples: a SpecFlow+ Excel project's outline takes its examples from a workbook
+    /// (@source:); a push reads its rows, and back sync (behind the licence check) writes
     /// the rows changed on the server back into the workbook.
     /// </summary>
     public class ExcelExamplesJobTests

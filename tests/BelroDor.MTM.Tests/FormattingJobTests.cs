@@ -4,7 +4,7 @@ using static BelroDor.MTM.Tests.PushJobTests;
 namespace BelroDor.MTM.Tests
 {
     /// <summary>
-    /// Job 9, step formatting and the fields set on change or create: each option shows in the
+    /// Step formatting and the fields set on change or create: each option shows in the
     /// stored test case.
     /// </summary>
     public class FormattingJobTests

@@ -6,7 +6,7 @@ using static BelroDor.MTM.Tests.PushJobTests;
 namespace BelroDor.MTM.Tests
 {
     /// <summary>
-    /// Job 2, input: the project file (--projectFilePath, else the single one of the current
+    /// Input: the project file (--projectFilePath, else the single one of the current
     /// folder) or a list of feature files (--listFilePath FILE or STDIN).
     /// </summary>
     public class InputJobTests

@@ -6,7 +6,7 @@ using static BelroDor.MTM.Tests.PushJobTests;
 namespace BelroDor.MTM.Tests
 {
     /// <summary>
-    /// Job 10: without a licence file the free licence and its limits apply; a --license file that is
+    /// Without a licence file the free licence and its limits apply; a --license file that is
     /// not a licence is refused.
     /// </summary>
     public class LicenseJobTests

@@ -8,7 +8,7 @@ using static BelroDor.MTM.Tests.PushJobTests;
 namespace BelroDor.MTM.Tests
 {
     /// <summary>
-    /// Job 4: work item links from tags (--wiLinksFromTags) and branch test cases (--branchTagPrefix).
+    /// Work item links from tags (--wiLinksFromTags) and branch test cases (--branchTagPrefix).
     /// </summary>
     public class LinkJobTests
     {

@@ -11,8 +11,8 @@ using Xunit;
 namespace BelroDor.MTM.Tests
 {
     /// <summary>
-    /// Job 7, -n with -b and --testSuite: a test case added to the suite on the server becomes a
-    /// new feature file of the project. Behind the back sync licence check, like job 6.
+    /// New test cases (-n with -b and --testSuite): a test case added to the suite on the server becomes a
+    /// new feature file of the project. Behind the back sync licence check.
     /// </summary>
     public class NewTestCasesJobTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace BelroDor.MTM.Tests
 {
     /// <summary>
-    /// Job 1, push: a changed scenario updates its test case, an unchanged one is left alone, and
+    /// Push: a changed scenario updates its test case, an unchanged one is left alone, and
     /// --force updates anyway.
     /// </summary>
     public class PushJobTests

@@ -4,7 +4,7 @@ using static BelroDor.MTM.Tests.PushJobTests;
 namespace BelroDor.MTM.Tests
 {
     /// <summary>
-    /// Job 3, selection: --tags limits the scenarios, --skipAutomation (tag list, expression or ALL)
+    /// Selection: --tags limits the scenarios, --skipAutomation (tag list, expression or ALL)
     /// leaves the automation fields unset.
     /// </summary>
     public class SelectionJobTests

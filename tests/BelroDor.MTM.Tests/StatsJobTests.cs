@@ -7,7 +7,7 @@ using static BelroDor.MTM.Tests.PushJobTests;
 namespace BelroDor.MTM.Tests
 {
     /// <summary>
-    /// Job 12: statistics go to the statistics service unless --disableStats; -v shows the whole error.
+    /// Statistics go to the statistics service unless --disableStats; -v shows the whole error.
     /// </summary>
     public class StatsJobTests
     {

@@ -7,7 +7,7 @@ using static BelroDor.MTM.Tests.PushJobTests;
 namespace BelroDor.MTM.Tests
 {
     /// <summary>
-    /// Job 5: --testSuite by title (created under the first plan's root suite when missing) and by
+    /// Test suite: --testSuite by title (created under the first plan's root suite when missing) and by
     /// '#id'; afterwards the suite holds exactly the synchronized test cases.
     /// </summary>
     public class TestSuiteJobTests
