@@ -40,10 +40,9 @@ namespace BelroDor.Integration.AzureDevOps
         /// </summary>
         private static Guid GenerateTestMethodId(string fullTestMethodName)
         {
-            // The variable name says md5, but the algorithm used is SHA-1.
-            var md5 = new SHA1CryptoServiceProvider();
+            var sha1 = new SHA1CryptoServiceProvider();
             var bytes = new byte[16];
-            Array.Copy(md5.ComputeHash(System.Text.Encoding.Unicode.GetBytes(fullTestMethodName)), bytes, bytes.Length);
+            Array.Copy(sha1.ComputeHash(System.Text.Encoding.Unicode.GetBytes(fullTestMethodName)), bytes, bytes.Length);
             return new Guid(bytes);
         }
 
