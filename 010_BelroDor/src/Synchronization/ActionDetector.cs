@@ -404,13 +404,12 @@ namespace BelroDor.Synchronization
 
         public bool DetectPullAction(ArtifactSyncData localArtifactSyncData, TestCaseHash localHash, ArtifactSyncData remoteArtifactSyncData, TestCaseHash remoteHash, ManagedWorkItemChangeInfo lastBelroDorChangeInfo, ManagedWorkItemSynchronizer testCaseSynchronizer, IArtifactSyncContext artifactSyncContext)
         {
-            // Despite its name, this flag is true when a previous BelroDor change exists; a false
-            // value means the item was never synchronized.
-            bool isFirstSync = lastBelroDorChangeInfo != null;
+            // False when the item was never synchronized.
+            bool wasSynchronizedBefore = lastBelroDorChangeInfo != null;
             bool lastChangedByBelroDor = lastBelroDorChangeInfo?.LastChangedByBelroDor == true;
             // True when the item was never synchronized, or when its last change was not made by
             // BelroDor.
-            bool lastChangedByExternalToolOrUser = !isFirstSync || !lastBelroDorChangeInfo.LastChangedByBelroDor;
+            bool lastChangedByExternalToolOrUser = !wasSynchronizedBefore || !lastBelroDorChangeInfo.LastChangedByBelroDor;
 
             _tracer.LogDiag("Hash", $"Local hash:    {localHash.GetDiagHashRepresentation()} (V{localHash.HashVersion})");
             _tracer.LogDiag("Hash", $"Remote hash:   {remoteHash.GetDiagHashRepresentation()} (V{remoteHash.HashVersion})");
@@ -420,7 +419,7 @@ namespace BelroDor.Synchronization
             {
                 // we pulling because of a previous external change (or belrodor configuration change)
 
-                if (!isFirstSync)
+                if (!wasSynchronizedBefore)
                 {
                     _tracer.LogVerbose($"Test Case #{testCaseSynchronizer.Id} was never synchronized => pull");
                     return true;
