@@ -59,10 +59,10 @@ namespace BelroDor.Tasks.PublishTestResults
         }
 
         /// <summary>
-        /// Despite the name, the list is shortened to 3 items, and only on an interactive console
-        /// without verbose output; otherwise every item is traced.
+        /// The list is shortened to 3 items only on an interactive console without verbose output;
+        /// otherwise every item is traced.
         /// </summary>
-        private static void TraceMax10<T>(List<T> items,Action<T> traceAction, Func<T, string> orderBy, CommandContext context, IBelroDorTask task)
+        private static void TraceMax3<T>(List<T> items,Action<T> traceAction, Func<T, string> orderBy, CommandContext context, IBelroDorTask task)
         {
             if (items.Count <= 3 || context.Tracer.IsVerbose || !ConsoleCapabilities.IsInteractiveMode())
             {
@@ -92,7 +92,7 @@ namespace BelroDor.Tasks.PublishTestResults
 
             context.Tracer.TraceTaskDoneMessage(task, "  Test results loaded from the provided result file(s)");
 
-            TraceMax10(context.PublishTestResultContext.LocalTestRun.TestResults, testResult =>
+            TraceMax3(context.PublishTestResultContext.LocalTestRun.TestResults, testResult =>
             {
                 var results = testResult.GetFlattenLeafResults().ToArray();
                 context.Tracer.TraceTaskDoneMessage(task, $"    - <name>: '{testResult.GetTestName()}', <className>: '{testResult.ClassName}', <methodName>: '{testResult.MethodName}', results: {results.Length} - {string.Join(",", results.Select(r => r.Outcome))}");
@@ -108,7 +108,7 @@ namespace BelroDor.Tasks.PublishTestResults
             context.Tracer.TraceTaskDoneMessage(task, "");
             context.Tracer.TraceTaskDoneMessage(task, "  Considered scenarios with the result format specific matching rules:");
 
-            TraceMax10(context.PublishTestResultContext.ConsideredLocalTestCases, matchedResult =>
+            TraceMax3(context.PublishTestResultContext.ConsideredLocalTestCases, matchedResult =>
             {
                 // IdLink may be null, and the id is then printed empty.
                 context.Tracer.TraceTaskDoneMessage(task, $"    - #{matchedResult.LocalTestCase.IdLink?.Id}: {matchedResult.LocalTestCase.Name} (in {matchedResult.SourceDocument.SourceReference.ProjectRelativePath})");
