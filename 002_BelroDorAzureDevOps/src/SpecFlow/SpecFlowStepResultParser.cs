@@ -83,10 +83,10 @@ namespace BelroDor.AzureDevOps.SpecFlow
         readonly GherkinDialects _gherkinDialects = new GherkinDialects();
 
         /// <summary>
-        /// Strips a leading block of "-&gt;" lines so that the first real step line is examined.
-        /// Despite the name, it returns the whole rest of the output, not a single line.
+        /// Strips a leading block of "-&gt;" lines so that the first real step line is examined;
+        /// the whole rest of the output is returned.
         /// </summary>
-        private string GetFirstMessageLine(string stdOut)
+        private string StripLeadingMessageLines(string stdOut)
         {
             var vsTestCaseMessageMatch = Regex.Match(stdOut, @"^(\-\>.*\r?\n)+");
             if (vsTestCaseMessageMatch.Success)
@@ -116,7 +116,7 @@ namespace BelroDor.AzureDevOps.SpecFlow
                 yield break;
             }
 
-            var languageKeywords = _gherkinDialects.GetStepKeywordsFromFirstLine(GetFirstMessageLine(stdOut));
+            var languageKeywords = _gherkinDialects.GetStepKeywordsFromFirstLine(StripLeadingMessageLines(stdOut));
             var firstStepKeywords = string.Join("|", languageKeywords.Select(Regex.Escape));
             // A step line may be followed by an indented table or multiline argument, and that
             // argument counts as part of the step information, not its message.
