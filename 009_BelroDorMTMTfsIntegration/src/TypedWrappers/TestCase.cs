@@ -235,15 +235,16 @@ namespace BelroDor.MTM.TfsIntegration.TypedWrappers
                 return;
             }
 
-            foreach (var change in added.Select(i => new { Item = i, Op = Operation.Add })
-                .Concat(removed.OrderByDescending(IndexOfRelation).Select(i => new {Item = i, Op = Operation.Remove})))
+            // Removals address each relation by its index, from the highest down, so an earlier
+            // removal does not shift a later index.
+            foreach (var change in added.Select(i => new { Item = i, Op = Operation.Add, Path = "/relations/-" })
+                .Concat(removed.Select(i => (Item: i, Index: IndexOfRelation(i))).OrderByDescending(r => r.Index)
+                    .Select(r => new { r.Item, Op = Operation.Remove, Path = "/relations/" + r.Index.ToString(CultureInfo.InvariantCulture) })))
             {
                 patchDocument.Add(new JsonPatchOperation
                 {
                     Operation = change.Op,
-                    Path = change.Op == Operation.Remove
-                        ? "/relations/" + IndexOfRelation(change.Item).ToString(CultureInfo.InvariantCulture)
-                        : "/relations/-",
+                    Path = change.Path,
                     Value = new
                     {
                         rel = change.Item.TypeReferenceName,
