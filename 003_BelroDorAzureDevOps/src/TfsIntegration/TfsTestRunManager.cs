@@ -211,12 +211,11 @@ namespace BelroDor.AzureDevOps.TfsIntegration
             for (var i = 0; i < result.Count; i++)
             {
                 var testCaseResult = result[i];
-                // The comment is cleared and the sub-results are emptied before the update. The
-                // durations, dates and iteration details are then copied back from the submitted
-                // result, before this list is sent back with UpdateTestResults.
+                // The comment is cleared, and the durations, dates and iteration details are copied
+                // back from the submitted result. The sub-results are emptied after their ids are
+                // mapped, before this list is sent back with UpdateTestResults.
                 testCaseResult.Comment = "";
                 testCaseResult.State = "Completed";
-                testCaseResult.SubResults?.Clear();
 
                 var originalResult = resultArray.ElementAtOrDefault(i);
                 if (originalResult != null)
@@ -231,6 +230,8 @@ namespace BelroDor.AzureDevOps.TfsIntegration
                     GetSubResultIds(testCaseResult, originalResult.TestCaseResult);
                     CreateAttachments(testCaseResult, originalResult, testRun);
                 }
+
+                testCaseResult.SubResults?.Clear();
             }
 
             _testManagementHttpClient.UpdateTestResults(result.ToArray(), _settings.TeamProjectName, testRun.Id);
