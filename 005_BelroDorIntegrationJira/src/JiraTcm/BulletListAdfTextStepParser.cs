@@ -158,14 +158,13 @@ public class BulletListAdfTextStepParser
         List<TestCaseDataRow> paramValues = new List<TestCaseDataRow>();
 
         AdfBlockNode headerRow = rows.First();
-        // The first row supplies the parameter names. Later rows are matched to them by position,
-        // so a data row with more cells than there are headers would index past the end of the
-        // columns.
-        var columns = headerRow.GetBlockContentOf("tableHeader").Select(h => h.ToString().Trim()).ToArray();
+        // The first row's cells supply the parameter names. Later rows are matched to them by
+        // position, and cells past the last name are not read.
+        var columns = headerRow.Content.Select(h => h.ToString().Trim()).ToArray();
 
         foreach (AdfBlockNode row in rows.Skip(1))
         {
-            paramValues.Add(new TestCaseDataRow(row.Content.Select((c, i) => 
+            paramValues.Add(new TestCaseDataRow(row.Content.Take(columns.Length).Select((c, i) => 
                 new TestCaseDataRowValue(columns[i], c.ToString().Trim())).ToArray()));
         }
 
