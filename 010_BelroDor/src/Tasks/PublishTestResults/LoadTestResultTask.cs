@@ -316,9 +316,10 @@ namespace BelroDor.Tasks.PublishTestResults
 
                 if (resultCount == 0)
                 {
-                    // An empty file sets NoResultsMatcher and returns before SetResultMatcher
-                    // runs, so no framework-based matcher is chosen from a file without results.
-                    _publishTestResultContext.TestRunnerResultMatcher = new NoResultsMatcher();
+                    // An empty file sets NoResultsMatcher only while no matcher is chosen, and
+                    // returns before SetResultMatcher runs, so no framework-based matcher is
+                    // chosen from a file without results.
+                    _publishTestResultContext.TestRunnerResultMatcher ??= new NoResultsMatcher();
                     context.Tracer.TraceTaskDoneMessage(this, "No test results found in this file.", TraceHighlight.Warning);
                     return localTestRun;
                 }
@@ -367,10 +368,11 @@ namespace BelroDor.Tasks.PublishTestResults
             }
 
             var args = new TestRunnerResultMatcherArgs(context, localTestRun);
-            // The first file that has results picks the matcher for the whole run. Every later
-            // file must be accepted by that same matcher. Otherwise the MultipleFormats error is
-            // caught below as a load error, and the task quits.
-            if (_publishTestResultContext.TestRunnerResultMatcher == null)
+            // The first file that has results picks the matcher for the whole run, in place of the
+            // NoResultsMatcher of an empty file before it. Every later file must be accepted by
+            // that same matcher. Otherwise the MultipleFormats error is caught below as a load
+            // error, and the task quits.
+            if (_publishTestResultContext.TestRunnerResultMatcher is null or NoResultsMatcher)
             {
                 _publishTestResultContext.TestRunnerResultMatcher = _testResultMatcherProvider.GetService(args, true);
             }
