@@ -14,8 +14,8 @@ using Xunit;
 namespace BelroDor.Tests
 {
     /// <summary>
-    /// The Cucumber JSON test result loader of publish-test-results, on result files written to a
-    /// temporary folder and read through the real file system.
+    /// The test result loaders of publish-test-results (Cucumber JSON above all), on result files
+    /// written to a temporary folder and read through the real file system.
     /// </summary>
     public class CucumberJsonResultLoaderTests : IDisposable
     {
@@ -62,6 +62,15 @@ namespace BelroDor.Tests
             Assert.Equal(TestOutcome.Passed, subtract.Outcome);
             Assert.Single(subtract.StepResults);
             Assert.Empty(_tracer.Warnings);
+        }
+
+        [Fact]
+        public void The_Reqnroll_NUnit_v2_format_has_a_loader()
+        {
+            var args = new TestResultLoaderProviderArgs(new TestCommandContext(_tracer),
+                new TestResultConfiguration { ResultFormat = "ReqnrollNUnit2Xml" }, System.IO.Path.Combine(_folder, "result.xml"));
+
+            Assert.IsType<ReqnrollNUnit2XmlResultLoader>(ServiceProviders.GetService(new TestResultLoaderProvider(), args));
         }
 
         [Fact]

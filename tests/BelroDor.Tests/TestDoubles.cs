@@ -82,4 +82,15 @@ namespace BelroDor.Tests
         public ArtifactSyncData LocalArtifactSyncData => null;
         public IFieldUpdater[] FieldUpdaters => Array.Empty<IFieldUpdater>();
     }
+
+    /// <summary>
+    /// Picks a service the way the program does: a provider's first service that can process the
+    /// arguments (GetService is internal to the assembly).
+    /// </summary>
+    internal static class ServiceProviders
+    {
+        public static object GetService(object provider, object args) =>
+            provider.GetType().BaseType.GetMethod("GetService", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(provider, new[] { args, false });
+    }
 }

@@ -21,6 +21,7 @@ namespace BelroDor.PublishTestResults.Loaders
             RegisterDefault(new SpecFlowNUnit3XmlResultLoader());
             RegisterDefault(new SpecFlowNUnit2XmlResultLoader());
             RegisterDefault(new ReqnrollNUnit3XmlResultLoader());
+            RegisterDefault(new ReqnrollNUnit2XmlResultLoader());
             RegisterDefault(new CypressCucumberJsonResultLoader());
             RegisterDefault(new CucumberJsonResultLoader());
             RegisterDefault(new CucumberJsJUnitXmlResultLoader());
