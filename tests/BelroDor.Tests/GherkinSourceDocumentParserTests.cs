@@ -106,6 +106,19 @@ Scenario Outline: Subtract
         }
 
         [Fact]
+        public void A_SpecRun_run_gets_the_SpecRun_matcher_and_its_results_match_by_scenario_and_feature_name()
+        {
+            var document = Parse("Feature: Calculator\n\nScenario: Add\n  When I press add\n");
+            var args = new TestRunnerResultMatcherArgs(_commandContext, new LocalTestRun { TestFrameworkIdentifier = "executor://specrun/executorV3" });
+
+            var matcher = Assert.IsType<SpecRunTestResultMatcher>(ServiceProviders.GetService(new TestResultMatcherProvider(), args));
+
+            var selector = matcher.GetLocalTestCaseResultSelector(document.LocalTestCases[0], document, args);
+            Assert.True(selector.Func(new LocalTestResult { Name = "Add in Calculator" }));
+            Assert.False(selector.Func(new LocalTestResult { Name = "Add in Other" }));
+        }
+
+        [Fact]
         public void Two_test_case_tags_on_one_scenario_are_an_error()
         {
             var ex = Assert.Throws<BelroDorException>(() => Parse(@"Feature: Calculator

@@ -18,10 +18,10 @@ namespace BelroDor.PublishTestResults.Matchers
         /// "(target:...)" part. For outlines, ", " and the example text come after the scenario
         /// name, e.g. "Add, 1 in Calculator".
         /// </summary>
-        protected override MatchResultSelector GetScenarioResultSelector(ScenarioLocalTestCase scenarioLocalTestCase, FeatureFileLocalTestCaseContainer featureFileLocalTestCaseContainer, TestRunnerResultMatcherArgs args)
+        protected override MatchResultSelector GetScenarioResultSelector(ScenarioLocalTestCase scenarioLocalTestCase, FeatureFileSourceDocument featureFileSourceDocument, TestRunnerResultMatcherArgs args)
         {
             string scenarioName = scenarioLocalTestCase.Name;
-            string featureName = featureFileLocalTestCaseContainer.Name;
+            string featureName = featureFileSourceDocument.Name;
 
             // name only can contain the scenario name OR the featureName is appended
             Regex testNameRe = scenarioLocalTestCase.IsScenarioOutline
@@ -32,7 +32,7 @@ namespace BelroDor.PublishTestResults.Matchers
                 GetSelectorLambda(featureName, testNameRe));
         }
 
-        private Func<TestRunTestDefinition, bool> GetSelectorLambda(string featureName, Regex testNameRe)
+        private Func<LocalTestResult, bool> GetSelectorLambda(string featureName, Regex testNameRe)
         {
             return td =>
             {

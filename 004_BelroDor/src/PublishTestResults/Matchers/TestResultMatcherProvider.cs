@@ -13,6 +13,7 @@ public class TestResultMatcherProvider : ServiceProviderBase<ITestRunnerResultMa
         RegisterDefault(new MsTestTestResultMatcher());
         RegisterDefault(new NUnitTestRunnerResultMatcher());
         RegisterDefault(new XUnitTestRunnerResultMatcher());
+        RegisterDefault(new SpecRunTestResultMatcher());
         RegisterDefault(new CucumberJsonResultMatcher());
         RegisterDefault(new PythonBehaveTestResultMatcher());
         RegisterDefault(new CucumberJavaTestResultMatcher());
