@@ -5,7 +5,7 @@ using BelroDor.AzureDevOps.Synchronizer.Tasks.Infrastructure;
 
 namespace BelroDor.AzureDevOps.Synchronizer.Tasks
 {
-    [BelroDorTask(priority: 2)]
+    [BelroDorTask(level: 2)]
     public class CreateFeatureFileGeneratorTask : BelroDorTaskBase
     {
         public override TaskResult Perform(SynchronizationContext context)

@@ -13,7 +13,7 @@ using System.Text;
 
 namespace BelroDor.AzureDevOps.Synchronizer.Tasks
 {
-    [BelroDorTask(priority: 2, OnDemandResolved = true)]
+    [BelroDorTask(level: 2, OnDemandResolved = true)]
     public class CreateScenariosFromTestCasesTask : BelroDorTaskBase
     {
         private readonly SyncSettings _settings;

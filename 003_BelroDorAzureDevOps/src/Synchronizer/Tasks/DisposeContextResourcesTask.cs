@@ -3,7 +3,7 @@ using System;
 
 namespace BelroDor.AzureDevOps.Synchronizer.Tasks
 {
-    [BelroDorTask(priority: 1)]
+    [BelroDorTask(level: 1)]
     public class DisposeContextResourcesTask : BelroDorTaskBase
     {
         /// <summary>

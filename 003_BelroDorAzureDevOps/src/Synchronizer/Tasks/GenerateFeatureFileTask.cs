@@ -7,7 +7,7 @@ using System.IO;
 
 namespace BelroDor.AzureDevOps.Synchronizer.Tasks
 {
-    [BelroDorTask(priority: 3)]
+    [BelroDorTask(level: 3)]
     public class GenerateFeatureFileTask : BelroDorTaskBase
     {
         private readonly IFeatureFileInput _featureFileInput;

@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace BelroDor.AzureDevOps.Synchronizer.Tasks
 {
-    [BelroDorTask(priority: 2)]
+    [BelroDorTask(level: 2)]
     public class LoadProjectTask : BelroDorTaskBase
     {
         private readonly PlaceholderTask _featureSynchronizationPlaceholder;
@@ -69,7 +69,7 @@ namespace BelroDor.AzureDevOps.Synchronizer.Tasks
         /// </summary>
         private IEnumerable<IBelroDorTask> CreateProcessFeatureFileTasks(IFeatureFileInput featureFileInput)
         {
-            var scenarioSynchronizationPlaceholder = new PlaceholderTask(priority: 4);
+            var scenarioSynchronizationPlaceholder = new PlaceholderTask(level: 4);
 
             yield return _processFeatureFileTaskFactory.CreateProcessFeatureFileTask(featureFileInput, scenarioSynchronizationPlaceholder);
             yield return scenarioSynchronizationPlaceholder;

@@ -3,7 +3,7 @@ using BelroDor.AzureDevOps.Synchronizer.Tracing;
 
 namespace BelroDor.AzureDevOps.Synchronizer.Tasks
 {
-    [BelroDorTask(priority: 0, OnDemandResolved = true)]
+    [BelroDorTask(level: 0, OnDemandResolved = true)]
     public class LogSummaryTask : BelroDorTaskBase
     {
         public override TaskResult Perform(SynchronizationContext context)

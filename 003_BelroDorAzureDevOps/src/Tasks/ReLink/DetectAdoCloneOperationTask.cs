@@ -7,7 +7,7 @@ using BelroDor.AzureDevOps.Utils;
 
 namespace BelroDor.AzureDevOps.Tasks.ReLink
 {
-    [BelroDorTask(order: 2, OnDemandResolved = true)]
+    [BelroDorTask(level: 2, OnDemandResolved = true)]
     public class DetectAdoCloneOperationTask : BelroDorTaskBase
     {
         private readonly ReLinkContext _reLinkContext;

@@ -10,7 +10,7 @@ namespace BelroDor.AzureDevOps.Tasks.ScenarioProcessing
     /// <summary>
     /// Base class for feature and scenario-related task that contains helper methods
     /// </summary>
-    [BelroDorTask(order: 4)]
+    [BelroDorTask(level: 4)]
     public abstract class ScenarioTaskBase : BelroDorTaskBase
     {
         protected readonly TestCaseSyncContext TestCaseSyncContext;

@@ -16,7 +16,7 @@ namespace BelroDor.AzureDevOps.Synchronizer.Tasks.PublishTestResults
     /// Runs once per scenario; records the scenario's local test result under its linked test case
     /// id so the run-creation task can pair it with test points.
     /// </summary>
-    [BelroDorTask(order: 4)]
+    [BelroDorTask(level: 4)]
     public class MatchScenarioToTestResultTask : ScenarioTaskBase
     {
         private readonly int _testCaseId;

@@ -11,7 +11,7 @@ namespace BelroDor.AzureDevOps.Synchronizer.Tasks.PublishTestResults
     /// Order 0 is taken from the attribute; it reports the overall outcome, or only a failure line
     /// when an earlier task failed.
     /// </summary>
-    [BelroDorTask(order: 0)]
+    [BelroDorTask(level: 0)]
     public class PublishSummaryTask : BelroDorTaskBase
     {
         private readonly PublishTestResultContext _publishTestResultContext;

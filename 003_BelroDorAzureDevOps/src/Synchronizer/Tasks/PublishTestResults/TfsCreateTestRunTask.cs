@@ -10,7 +10,7 @@ using Microsoft.TeamFoundation.TestManagement.WebApi;
 
 namespace BelroDor.AzureDevOps.Synchronizer.Tasks.PublishTestResults
 {
-    [BelroDorTask(order: 2, OnDemandResolved = true)]
+    [BelroDorTask(level: 2, OnDemandResolved = true)]
     public class TfsCreateTestRunTask : BelroDorTaskBase
     {
         private readonly TestCaseManager _testCaseManager;

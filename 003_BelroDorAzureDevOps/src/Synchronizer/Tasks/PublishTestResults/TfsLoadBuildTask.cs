@@ -13,7 +13,7 @@ namespace BelroDor.AzureDevOps.Synchronizer.Tasks.PublishTestResults
     /// <summary>
     /// Optional step: with no build number configured it completes without touching the server.
     /// </summary>
-    [BelroDorTask(order: 2, OnDemandResolved = true)]
+    [BelroDorTask(level: 2, OnDemandResolved = true)]
     public class TfsLoadBuildTask : BelroDorTaskBase
     {
         private readonly SyncSettings _settings;

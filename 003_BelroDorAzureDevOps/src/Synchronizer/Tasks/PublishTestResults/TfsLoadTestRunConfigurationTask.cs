@@ -11,7 +11,7 @@ namespace BelroDor.AzureDevOps.Synchronizer.Tasks.PublishTestResults
     /// The loaded configuration is needed by requirement-suite matching to read test points, so
     /// this must succeed before publishing.
     /// </summary>
-    [BelroDorTask(order: 2, OnDemandResolved = true)]
+    [BelroDorTask(level: 2, OnDemandResolved = true)]
     public class TfsLoadTestRunConfigurationTask : BelroDorTaskBase
     {
         private readonly SyncSettings _settings;
