@@ -21,7 +21,7 @@ namespace BelroDor.Integration.FieldUpdaters
 
         /// <summary>
         /// Always-sync values ignore the test case state and are excluded only by the AllButAlways
-        /// filter. The other events need a matching state and are excluded by OnlyAlways. For
+        /// filter. The other events need a matching state and are excluded by AlwaysOnly. For
         /// example, OnUpdate with the All filter matches only Updated, and AlwaysLocal matches
         /// Created or Updated but never Unchanged or Undefined.
         /// </summary>
@@ -30,7 +30,7 @@ namespace BelroDor.Integration.FieldUpdaters
             switch (this.FieldUpdateEvent)
             {
                 case FieldUpdateEvent.AlwaysSync:
-                    return filter == FieldUpdateEventFilter.All || filter == FieldUpdateEventFilter.OnlyAlways;
+                    return filter == FieldUpdateEventFilter.All || filter == FieldUpdateEventFilter.AlwaysOnly;
 
                 case FieldUpdateEvent.OnCreate:
                     return (filter == FieldUpdateEventFilter.All || filter == FieldUpdateEventFilter.AllButAlways) && testCaseUpdateState == TestCaseUpdateState.Created;
