@@ -76,9 +76,9 @@ namespace BelroDor.AzureDevOps.Configuration
                     break;
 
                 // These solutions need no further settings.
-                case JiraTcmSolution.JiraZephyrSquad:
-                case JiraTcmSolution.JiraZephyrSquadCloud:
-                case JiraTcmSolution.AltassianPoc:
+                case JiraTcmSolution.ZephyrScale:
+                case JiraTcmSolution.ZephyrSquad:
+                case JiraTcmSolution.Xray:
                     break;
 
                 // Enum values with no matching case are rejected.
