@@ -27,7 +27,7 @@ namespace BelroDor.AzureDevOps.Tasks
 
         public static bool IsGeneratorNeeded(SynchronizationContext context)
         {
-            return context.BddProject.IsSpecFlowProject && !context.Settings.DisableLocalChanges;
+            return context.BddProject.IsSpecFlowProject() && !context.Settings.DisableLocalChanges;
         }
 
         public static void EnsureSpecFlowGeneratorFolder(SynchronizationContext context, IBelroDorTask task)
